@@ -195,8 +195,8 @@ namespace EdgeLink {
             // The previous peer gets its buttons released and a leave message before the new one
             // is entered, so nothing stays held there.
             if (active != null && active != p) {
-                active.Queue.Post(Msg.MouseUp, 0, 0, 0);
-                active.Queue.Post(Msg.Enter, 0, 0, 0);
+                active.Queue.Post(Msg.ReleaseAll, 0, 0, 0);
+                active.Queue.Post(Msg.Active, 0, 0, 0);
             }
             // A zero or negative size becomes 1 so the clamp ranges below stay valid.
             cw = Math.Max(1, p.W); ch = Math.Max(1, p.H);
@@ -212,8 +212,8 @@ namespace EdgeLink {
             keys.Clear();
             active = p;
             remote = true;
-            p.Queue.Post(Msg.Enter, 1, 0, 0);
-            p.Queue.Post(Msg.MouseMove, vx, vy, 0);
+            p.Queue.Post(Msg.Active, 1, 0, 0);
+            p.Queue.Post(Msg.Move, vx, vy, 0);
             Park(pinX, pinY);
             Raise(p);
         }
@@ -223,8 +223,8 @@ namespace EdgeLink {
             remote = false;
             active = null;
             if (gone != null) {
-                gone.Queue.Post(Msg.MouseUp, 0, 0, 0);
-                gone.Queue.Post(Msg.Enter, 0, 0, 0);
+                gone.Queue.Post(Msg.ReleaseAll, 0, 0, 0);
+                gone.Queue.Post(Msg.Active, 0, 0, 0);
             }
             keys.Clear();
             Array.Clear(buttons, 0, buttons.Length);
@@ -367,7 +367,7 @@ namespace EdgeLink {
                 if (crossed >= 0 && TryCross((Edge)crossed, p)) return;
 
                 vx = Clamp(nx, 0, cw - 1); vy = Clamp(ny, 0, ch - 1);
-                p.Queue.Post(Msg.MouseMove, vx, vy, 0);
+                p.Queue.Post(Msg.Move, vx, vy, 0);
             }
         }
 
@@ -461,12 +461,12 @@ namespace EdgeLink {
                 case Native.WM_MOUSEWHEEL: {
                     // The high word is the signed wheel delta, hence the short cast.
                     int delta = (short)(Marshal.ReadInt32(lParam, 8) >> 16);
-                    p.Queue.Post(Msg.Scroll, 0, delta, 0);
+                    p.Queue.Post(Msg.Wheel, 0, delta, 0);
                     break;
                 }
                 case Native.WM_MOUSEHWHEEL: {
                     int delta = (short)(Marshal.ReadInt32(lParam, 8) >> 16);
-                    p.Queue.Post(Msg.Scroll, delta, 0, 0);
+                    p.Queue.Post(Msg.Wheel, delta, 0, 0);
                     break;
                 }
             }
@@ -478,9 +478,9 @@ namespace EdgeLink {
         private bool Button(Peer a, int index, bool down) {
             lock (gate) {
                 // Every press while remote is recorded so its release can be matched.
-                if (down) { buttons[index] = true; a.Queue.Post(Msg.MouseBtn, index, 1, 0); return true; }
+                if (down) { buttons[index] = true; a.Queue.Post(Msg.Button, index, 1, 0); return true; }
                 if (!buttons[index]) return false; // never pressed remotely: let Windows see this
-                buttons[index] = false; a.Queue.Post(Msg.MouseBtn, index, 0, 0); return true;
+                buttons[index] = false; a.Queue.Post(Msg.Button, index, 0, 0); return true;
             }
         }
 

@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds every part, the stand-ins in stubs/, and runs every test under Mono and Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+root=$(pwd)
+out=stubs/bin
+mkdir -p "$out"
+for f in stubs/win32/*.c; do
+    gcc -shared -fPIC -O2 -Wall -o "$out/lib$(basename "$f" .c).so" "$f" -lpthread
+done
+
+dotnet build tests/EdgeLink.Tests/EdgeLink.Tests.csproj -c Release -nologo -v q
+
+for d in 001_MiraTo/src/EdgeLink/bin/Release/net48 tests/EdgeLink.Tests/bin/Release/net48; do
+    cp "$out"/*.so "$d"/
+done
+
+runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3" -name xunit.console.exe -path '*net48*' | head -1)
+export MONO_IOMAP=all
+status=0
+xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" \
+    tests/EdgeLink.Tests/bin/Release/net48/EdgeLink.Tests.dll -noshadow -parallel none | tee stubs/bin/tests.log || status=$?
+# The runner's summary as one plain line: "tests: N passed, N failed, N skipped".
+awk -F'[:,] *' '/Total:/ { t += $2; e += $4; f += $6; s += $8 } END { printf "tests: %d passed, %d failed, %d skipped\n", t - e - f - s, e + f, s }' stubs/bin/tests.log
+exit $status

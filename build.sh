@@ -17,9 +17,13 @@ done
 
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3" -name xunit.console.exe -path '*net48*' | head -1)
 export MONO_IOMAP=all
+export WIN32_INPUT_LOG="$root/$out/injected.log"
+# The tests run in a network namespace of their own with only loopback, so the main PC's
+# discovery beacon broadcasts nowhere.
 status=0
-xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" \
-    tests/EdgeLink.Tests/bin/Release/net48/EdgeLink.Tests.dll -noshadow -parallel none | tee stubs/bin/tests.log || status=$?
+unshare -n sh -c 'ip link set lo up && exec xvfb-run -a -s "-screen 0 1920x1080x24" "$@"' sh \
+    mono "$runner" tests/EdgeLink.Tests/bin/Release/net48/EdgeLink.Tests.dll -noshadow -parallel none \
+    | tee stubs/bin/tests.log || status=$?
 # The runner's summary as one plain line: "tests: N passed, N failed, N skipped".
 awk -F'[:,] *' '/Total:/ { t += $2; e += $4; f += $6; s += $8 } END { printf "tests: %d passed, %d failed, %d skipped\n", t - e - f - s, e + f, s }' stubs/bin/tests.log
 exit $status

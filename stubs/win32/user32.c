@@ -191,7 +191,7 @@ uint32_t SendInput(uint32_t n, INPUT *in, int size)
             MOUSEINPUT *m = &in[k].u.mi;
             /* MOUSEEVENTF_MOVE | MOUSEEVENTF_ABSOLUTE: 0..65535 over the screen */
             if ((m->flags & 0x8001) == 0x8001)
-                SetCursorPos((int)((int64_t)m->dx * (scr_w - 1) / 65535), (int)((int64_t)m->dy * (scr_h - 1) / 65535));
+                SetCursorPos((int)(((int64_t)m->dx * (scr_w - 1) + 32767) / 65535), (int)(((int64_t)m->dy * (scr_h - 1) + 32767) / 65535));
             if (f) fprintf(f, "mouse %d %d %d 0x%x cursor %d %d\n", m->dx, m->dy, (int32_t)m->data, m->flags, cur_x, cur_y);
         } else if (in[k].type == 1) {
             KEYBDINPUT *kb = &in[k].u.ki;

@@ -221,3 +221,6 @@ int SystemParametersInfo(uint32_t action, uint32_t param, void *pv, uint32_t ini
     if (action == 0x57) cursors_hidden = 0;   /* SPI_SETCURSORS */
     return 1;
 }
+
+/* EM_SETCUEBANNER and the like: no window here acts on them. */
+intptr_t SendMessage(void *hwnd, uint32_t msg, intptr_t w, const void *l) { (void)hwnd; (void)msg; (void)w; (void)l; return 0; }

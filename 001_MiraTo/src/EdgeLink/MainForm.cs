@@ -822,7 +822,7 @@ namespace EdgeLink
                     if (err != null) SetAccMsg(err, true);
                     else
                     {
-                        cfg.LicenseServer = (string.Equals(server, "https://edgelink.example", StringComparison.OrdinalIgnoreCase) ? "" : server);
+                        cfg.LicenseServer = (string.Equals(server, BuildInfo.LicenseServer, StringComparison.OrdinalIgnoreCase) ? "" : server);
                         Licensing.ServerSetting = cfg.LicenseServer;
                         cfg.Save();
                         fServer.Box.Text = server;

@@ -91,6 +91,8 @@ namespace EdgeLink
             using (var b = new SolidBrush(c))
             { sf.Alignment = h; sf.LineAlignment = v; sf.Trimming = StringTrimming.EllipsisCharacter; g.DrawString(s, f, b, r, sf); }
         }
+        public static void Text(Graphics g, string s, Font f, Color c, RectangleF r)
+        { Text(g, s, f, c, r, StringAlignment.Near, StringAlignment.Center); }
         /// <summary>
         /// Wraps inside r with no trimming; lines past the bottom are clipped by the rectangle.
         /// </summary>

@@ -21,7 +21,13 @@ export WIN32_INPUT_LOG="$root/$out/injected.log"
 # The tests run in a network namespace of their own with only loopback, so the main PC's
 # discovery beacon broadcasts nowhere.
 status=0
-unshare -n sh -c 'ip link set lo up && exec xvfb-run -a -s "-screen 0 1920x1080x24" "$@"' sh \
+# The licence-server stand-in runs there too, for the tests of what the app does with its answers.
+export LICENSE_STUB_URL=http://127.0.0.1:8765
+unshare -n sh -c 'ip link set lo up || exit 1
+    python3 stubs/licence-server/server.py 8765 >/dev/null 2>&1 & lic=$!
+    sleep 0.5
+    xvfb-run -a -s "-screen 0 1920x1080x24" "$@"; rc=$?
+    kill $lic; exit $rc' sh \
     mono "$runner" tests/EdgeLink.Tests/bin/Release/net48/EdgeLink.Tests.dll -noshadow -parallel none \
     | tee stubs/bin/tests.log || status=$?
 # The runner's summary as one plain line: "tests: N passed, N failed, N skipped".

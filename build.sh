@@ -11,7 +11,7 @@ done
 
 dotnet build tests/EdgeLink.Tests/EdgeLink.Tests.csproj -c Release -nologo -v q
 
-for d in 001_MiraTo/src/EdgeLink/bin/Release/net48 tests/EdgeLink.Tests/bin/Release/net48; do
+for d in 001_MiraTo/src/EdgeLink/bin/Release/net48 002_EdgeLink/src/bin/Release/net48 tests/EdgeLink.Tests/bin/Release/net48; do
     cp "$out"/*.so "$d"/
 done
 

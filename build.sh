@@ -6,12 +6,15 @@ root=$(pwd)
 out=stubs/bin
 mkdir -p "$out"
 for f in stubs/win32/*.c; do
-    gcc -shared -fPIC -O2 -Wall -o "$out/lib$(basename "$f" .c).so" "$f" -lpthread
+    gcc -shared -fPIC -O2 -Wall -o "$out/lib$(basename "$f" .c).so" "$f" -lpthread $([ "$f" = stubs/win32/gdi32.c ] && echo -l:libgdiplus.so.0)
 done
+gcc -shared -fPIC -O2 -Wall -o "$out/libVSImaging.so" stubs/VSImaging/vsimaging.c -lm
 
 dotnet build tests/EdgeLink.Tests/EdgeLink.Tests.csproj -c Release -nologo -v q
+dotnet build tests/MiraTo.Tests/MiraTo.Tests.csproj -c Release -nologo -v q
 
-for d in 001_MiraTo/src/EdgeLink/bin/Release/net48 002_EdgeLink/src/bin/Release/net48 tests/EdgeLink.Tests/bin/Release/net48; do
+for d in 001_MiraTo/src/EdgeLink/bin/Release/net48 001_MiraTo/src/MiraTo/bin/Release/net48 002_EdgeLink/src/bin/Release/net48 \
+         tests/EdgeLink.Tests/bin/Release/net48 tests/MiraTo.Tests/bin/Release/net48; do
     cp "$out"/*.so "$d"/
 done
 
@@ -28,7 +31,8 @@ unshare -n sh -c 'ip link set lo up || exit 1
     sleep 0.5
     xvfb-run -a -s "-screen 0 1920x1080x24" "$@"; rc=$?
     kill $lic; exit $rc' sh \
-    mono "$runner" tests/EdgeLink.Tests/bin/Release/net48/EdgeLink.Tests.dll -noshadow -parallel none \
+    mono "$runner" tests/EdgeLink.Tests/bin/Release/net48/EdgeLink.Tests.dll tests/MiraTo.Tests/bin/Release/net48/MiraTo.Tests.dll \
+    -noshadow -parallel none \
     | tee stubs/bin/tests.log || status=$?
 # The runner's summary as one plain line: "tests: N passed, N failed, N skipped".
 awk -F'[:,] *' '/Total:/ { t += $2; e += $4; f += $6; s += $8 } END { printf "tests: %d passed, %d failed, %d skipped\n", t - e - f - s, e + f, s }' stubs/bin/tests.log

@@ -11,7 +11,7 @@ namespace MiraTo.Imaging.Processing
 	public class FormDummy : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.Button buttonGrainAnalysis;
-		private MiraTo.Imaging.Processing.PreviewPanel previewPanel;
+		private MiraTo.Imaging.PreviewPanel previewPanel;
 		private System.ComponentModel.Container components = null;
 		
 
@@ -63,7 +63,7 @@ namespace MiraTo.Imaging.Processing
 		{
             System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(FormDummy));
             this.buttonGrainAnalysis = new System.Windows.Forms.Button();
-            this.previewPanel = new MiraTo.Imaging.Processing.PreviewPanel();
+            this.previewPanel = new MiraTo.Imaging.PreviewPanel();
             this.SuspendLayout();
             // 
             // buttonGrainAnalysis
@@ -170,7 +170,7 @@ namespace MiraTo.Imaging.Processing
 		private void buttonGrainAnalysis_Click(object sender, System.EventArgs e)
 		{
 			ElinkParameter parameter=new ElinkParameter(0,64,4,20,0,128,1);
-			FormGrainAnalysis f=new FormGrainAnalysis(srcImage,segmentationImage);
+			FormSegmentation f=new FormSegmentation(srcImage,srcImage,segmentationImage);
 			f.ShowDialog();
 		}
 	}

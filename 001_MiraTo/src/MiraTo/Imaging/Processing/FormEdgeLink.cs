@@ -164,7 +164,7 @@ namespace MiraTo.Imaging.Processing
 			this.rdoBorderIsDark = new System.Windows.Forms.RadioButton();
 			this.buttonCancel = new System.Windows.Forms.Button();
 			this.buttonOK = new System.Windows.Forms.Button();
-			this.previewPanel = new MiraTo.Imaging.Processing.PreviewPanel();
+			this.previewPanel = new MiraTo.Imaging.PreviewPanel();
 			this.panelParameter.SuspendLayout();
 			this.groupDisplay.SuspendLayout();
 			this.groupRepeat.SuspendLayout();

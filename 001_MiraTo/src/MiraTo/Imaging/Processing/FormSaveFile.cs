@@ -364,7 +364,7 @@ namespace MiraTo.Imaging.Processing
 
 					using( VsImageData overlay2Bin = saveImage.Copy() )
 					{
-						int ret = MiraTo.Imaging.Processing.VsiProcessing.VsiWatershedOverlayToBinary
+						int ret = MiraTo.Imaging.VsiProcessing.VsiWatershedOverlayToBinary
 							( segmentationImage.ImageData, overlay2Bin.ImageData );
 
 						// A zero result only shows a message. The copy is still written
@@ -411,7 +411,7 @@ namespace MiraTo.Imaging.Processing
 
 					using( VsImageData overlay2Bin = saveImage.Copy() )
 					{
-						int ret = MiraTo.Imaging.Processing.VsiProcessing.VsiWatershedOverlayToBinary
+						int ret = MiraTo.Imaging.VsiProcessing.VsiWatershedOverlayToBinary
 							( segmentationImage.ImageData, overlay2Bin.ImageData );
 
 						if(ret == 0){

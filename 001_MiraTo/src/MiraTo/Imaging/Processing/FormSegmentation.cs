@@ -145,7 +145,7 @@ namespace MiraTo.Imaging.Processing
 			this.buttonPreview = new System.Windows.Forms.Button();
 			this.buttonCancel = new System.Windows.Forms.Button();
 			this.buttonOK = new System.Windows.Forms.Button();
-			this.previewPanel = new MiraTo.Imaging.Processing.PreviewPanel();
+			this.previewPanel = new MiraTo.Imaging.PreviewPanel();
 			this.panelParameter.SuspendLayout();
 			this.groupType.SuspendLayout();
 			this.groupDisplay.SuspendLayout();

@@ -197,9 +197,11 @@ namespace IS3
             }
         }
 
-        // Swaps the first and third byte of each 3-byte pixel.
+        // Swaps the first and third byte of each 3-byte pixel. Rows too short for 3 bytes a
+        // pixel hold no colour and are left alone.
         public static void IS3RGBToBGR(IntPtr pixels, uint width, uint height, uint rowBytes)
         {
+            if (rowBytes < width * 3) return;
             byte[] row = new byte[rowBytes];
             for (int y = 0; y < (int)height; y++)
             {

@@ -249,6 +249,9 @@ int VsiLayerBlend(const ImageData *top, const ImageData *bottom, ImageData *dst,
 
 /* ---- edge link ("circuit simulation") filter ------------------------------ */
 
+/* A block is stretched at most this much, so flat blocks keep their noise low. */
+#define MIN_SPAN 48
+
 /* Inside rect: each block (with its frame around it) is stretched to full
  * contrast, the gradient is taken, passed through a response curve centred on
  * the inflection point and the low/high table, broken edges are joined once
@@ -273,7 +276,7 @@ int VsiCircuitSimulationFilter(const ImageData *src, ImageData *dst, Rect r, int
                 for (int x = bx - frame; x < bx + block + frame; x++)
                     if (x >= 0 && y >= 0 && x < w && y < h) { int c = g[y * w + x]; if (c < lo) lo = c; if (c > hi) hi = c; }
             for (int y = by; y < by + block && y < h; y++)
-                for (int x = bx; x < bx + block && x < w; x++) s[y * w + x] = hi > lo ? (g[y * w + x] - lo) * 255 / (hi - lo) : 0;
+                for (int x = bx; x < bx + block && x < w; x++) s[y * w + x] = (g[y * w + x] - lo) * 255 / (hi - lo < MIN_SPAN ? MIN_SPAN : hi - lo);
         }
     for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++) {

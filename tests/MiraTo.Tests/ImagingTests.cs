@@ -5,6 +5,9 @@ using MiraTo.Imaging;
 using MiraTo.Imaging.Processing;
 using Xunit;
 
+// The dialogs share one WinForms UI, which Mono runs on one thread at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MiraTo.Tests
 {
     public class ImagingTests

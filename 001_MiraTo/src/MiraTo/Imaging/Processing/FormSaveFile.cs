@@ -24,7 +24,7 @@ namespace MiraTo.Imaging.Processing
 
 		private MiraTo.Profile.Profile _profile;
 
-		private ParamSaveImageSegmentation _saveParam;
+		private ParamSaveImageSegmentation _saveParam = new ParamSaveImageSegmentation();
 
 		/// <summary>
 		/// Required designer variable.

@@ -37,8 +37,6 @@ namespace EdgeLink
             clip.GetChannels = () => { var l = new List<SecureChannel>(); var d = data; if (d != null) l.Add(d); return l; };
         }
 
-        public bool Connected { get { return input != null; } }
-
         public void Start()
         {
             running = true;

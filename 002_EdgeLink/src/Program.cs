@@ -58,7 +58,8 @@ namespace EdgeLink {
                         Application.DoEvents();
                         using (Bitmap full = new Bitmap(f.Width, f.Height))
                         {
-                            f.DrawToBitmap(full, new Rectangle(0, 0, full.Width, full.Height));
+                            // What is on the screen over the window: DrawToBitmap leaves out owner-drawn children on Mono.
+                            using (Graphics g = Graphics.FromImage(full)) g.CopyFromScreen(f.Location, Point.Empty, full.Size);
                             Rectangle r = f.RectangleToScreen(f.ClientRectangle);
                             // The crop is offset by the client area's position in the window,
                             // which drops the frame and title bar.

@@ -72,7 +72,14 @@ namespace EdgeLink.Tests
             Directory.CreateDirectory(root);
             // /shot: the four wizard pages.
             Assert.Equal(0, Run("/shot \"" + Path.Combine(root, "page") + "\""));
-            for (int i = 0; i < 4; i++) Assert.True(File.Exists(Path.Combine(root, "page-" + i + ".png")));
+            for (int i = 0; i < 4; i++)
+                using (var page = new System.Drawing.Bitmap(Path.Combine(root, "page-" + i + ".png")))
+                {
+                    // The controls are on it, not just the background.
+                    var colours = new System.Collections.Generic.HashSet<int>();
+                    for (int y = 0; y < page.Height; y += 4) for (int x = 0; x < page.Width; x += 4) colours.Add(page.GetPixel(x, y).ToArgb());
+                    Assert.True(colours.Count > 8, "page " + i + " has " + colours.Count + " colours");
+                }
 
             // /selftest: one line per check. Shortcuts need COM, which Mono lacks, so here it reports failures.
             string report = Path.Combine(root, "report.txt");

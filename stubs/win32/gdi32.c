@@ -16,7 +16,7 @@ extern int GdipReleaseDC(void *graphics, void *hdc);
 #define PixelFormat32bppARGB 0x0026200A
 #define OPAQUE 0xFF000000u
 
-enum { FREE, DC, BITMAP, BRUSH, PEN };
+enum { FREE, DC, BITMAP, BRUSH };
 typedef struct { int kind; int w, h; uint32_t *px; uint32_t colour; int bitmap, brush; } Obj;
 
 #define BASE 0x1000
@@ -68,10 +68,6 @@ int CreateSolidBrush(uint32_t colorref)
     return (int)b;
 }
 
-intptr_t CreatePen(int style, int width, uint32_t colorref) { (void)style; (void)width; intptr_t p = make(PEN); if (p) get(p, PEN)->colour = colorref; return p; }
-
-intptr_t GetStockObject(int which) { (void)which; return stock_brush; }
-
 intptr_t SelectObject(intptr_t hdc, intptr_t obj)
 {
     Obj *dc = get(hdc, DC);
@@ -79,7 +75,6 @@ intptr_t SelectObject(intptr_t hdc, intptr_t obj)
     intptr_t old = 0;
     if (get(obj, BITMAP)) { old = dc->bitmap; dc->bitmap = (int)obj; }
     else if (get(obj, BRUSH)) { old = dc->brush; dc->brush = (int)obj; }
-    else if (get(obj, PEN)) old = obj;
     return old;
 }
 
@@ -87,7 +82,6 @@ intptr_t DeleteObject(intptr_t h)
 {
     Obj *o = get(h, BITMAP);
     if (!o) o = get(h, BRUSH);
-    if (!o) o = get(h, PEN);
     if (!o || h == stock_bitmap || h == stock_brush) return 0;
     free(o->px);
     o->kind = FREE;
@@ -97,7 +91,6 @@ intptr_t DeleteObject(intptr_t h)
 intptr_t DeleteDC(intptr_t h) { Obj *o = get(h, DC); if (!o) return 0; o->kind = FREE; return 1; }
 
 int SetStretchBltMode(intptr_t hdc, int mode) { (void)hdc; (void)mode; return 1; }
-int SetROP2(intptr_t hdc, int mode) { (void)hdc; (void)mode; return 1; }
 
 static Obj *target(intptr_t hdc)
 {

@@ -13,32 +13,19 @@ void *GetModuleHandle(const void *name) { (void)name; return (void *)0x400000; }
 
 /* ---- global memory, for MiraTo ---------------------------------------------
  * Callers keep these addresses in an int, so they come from the low 2 GB
- * (MAP_32BIT). Memory is fixed: a handle is its address, and GlobalLock hands
+ * (MAP_32BIT). Memory is fixed and never freed here (nothing calls GlobalFree):
+ * a handle is its address, and GlobalLock hands
  * back whatever it is given, as Windows does for fixed memory. */
-#include <string.h>
 #include <sys/mman.h>
 
-#define GMEM_ZEROINIT 0x40
-#define GMAGIC 0x474d454du
 
 void *GlobalAlloc(uint32_t flags, uint32_t bytes)
 {
-    size_t total = (size_t)bytes + 16;
-    uint8_t *p = mmap(NULL, total, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
-    if (p == MAP_FAILED) return NULL;
-    ((uint32_t *)p)[0] = GMAGIC; ((uint32_t *)p)[1] = bytes;
-    if (!(flags & GMEM_ZEROINIT)) memset(p + 16, 0, bytes);   /* fresh pages are zero either way */
-    return p + 16;
+    (void)flags;   /* fresh pages are zero, as GMEM_ZEROINIT asks */
+    void *p = mmap(NULL, bytes ? bytes : 1, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS | MAP_32BIT, -1, 0);
+    return p == MAP_FAILED ? NULL : p;
 }
 
 void *GlobalLock(void *h) { return h; }
 
 int GlobalUnlock(void *h) { (void)h; return 0; }
-
-void *GlobalFree(void *h)
-{
-    uint8_t *p = (uint8_t *)h - 16;
-    if (!h || ((uint32_t *)p)[0] != GMAGIC) return h;
-    munmap(p, (size_t)((uint32_t *)p)[1] + 16);
-    return NULL;
-}

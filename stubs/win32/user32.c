@@ -62,8 +62,6 @@ int SetCursorPos(int x, int y)
     return 1;
 }
 
-int GetCursorPos(int32_t *pt) { screen(); pt[0] = cur_x; pt[1] = cur_y; return 1; }
-
 short GetAsyncKeyState(int vk) { return (vk >= 0 && vk < 256 && keystate[vk]) ? (short)0x8000 : 0; }
 
 /* ---- hooks ---------------------------------------------------------- */

@@ -14,7 +14,5 @@ namespace EdgeLink.Tests
         public static extern IntPtr StubMouseEvent(int msg, int x, int y, uint data, uint flags);
         [DllImport("user32.dll")]
         public static extern IntPtr StubKeyEvent(int msg, int vk, int scan, uint flags);
-        [DllImport("user32.dll")]
-        public static extern bool GetCursorPos(int[] pt);
     }
 }

@@ -205,18 +205,18 @@ uint32_t SendInput(uint32_t n, INPUT *in, int size)
 int AddClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
 int RemoveClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
 
+/* No cursor can be made here: NULL, as CreateCursor gives when it fails, and
+ * callers keep the default cursor. */
 void *CreateCursor(void *inst, int hx, int hy, int w, int h, const void *and_plane, const void *xor_plane)
 {
-    (void)inst; (void)hx; (void)hy; (void)and_plane; (void)xor_plane;
-    return calloc(1, (size_t)(w * h / 4 + 1));
+    (void)inst; (void)hx; (void)hy; (void)w; (void)h; (void)and_plane; (void)xor_plane;
+    return NULL;
 }
 
-static int cursors_hidden;
-int SetSystemCursor(void *cursor, uint32_t id) { (void)id; free(cursor); cursors_hidden = 1; return 1; }
+int SetSystemCursor(void *cursor, uint32_t id) { (void)cursor; (void)id; return 1; }
 int SystemParametersInfo(uint32_t action, uint32_t param, void *pv, uint32_t ini)
 {
-    (void)param; (void)pv; (void)ini;
-    if (action == 0x57) cursors_hidden = 0;   /* SPI_SETCURSORS */
+    (void)action; (void)param; (void)pv; (void)ini;
     return 1;
 }
 

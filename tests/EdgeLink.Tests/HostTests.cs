@@ -131,14 +131,18 @@ namespace EdgeLink.Tests
             var red = new Thread(() =>
             {
                 var f = new Form { BackColor = Color.Red, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(0, 0, 300, 300) };
-                f.Shown += (s, e) => new System.Windows.Forms.Timer { Interval = 4000, Enabled = true }.Tick += (s2, e2) => f.Close();
+                f.Shown += (s, e) => new System.Windows.Forms.Timer { Interval = 6000, Enabled = true }.Tick += (s2, e2) => f.Close();
                 Application.Run(f);
             });
             red.SetApartmentState(ApartmentState.STA);
             red.Start();
             Thread.Sleep(1000);
 
-            server.StartView(p, 75, 10);
+            // The viewer, opened as the main window opens it, starts the view when shown.
+            ViewerForm viewer = null;
+            var ui = new Thread(() => { viewer = new ViewerForm(server, p); Application.Run(viewer); });
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
             Rectangle scr = Screen.PrimaryScreen.Bounds;
             Until(() => { lock (rects) return rects.Count * 128 * 128 >= scr.Width * scr.Height; });
             Assert.Equal(scr.Width, Wire.GetInt(info[0], 0));
@@ -151,8 +155,16 @@ namespace EdgeLink.Tests
                 Color c = img.GetPixel(64, 64);
                 Assert.True(c.R > 200 && c.G < 60 && c.B < 60, "tile shows the red window: " + c);
             }
+            // Its canvas keeps every tile, not only the last one drawn.
+            var canvas = (ViewCanvas)typeof(ViewerForm).GetField("canvas", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(viewer);
+            lock (canvas.BackLock)
+            {
+                Color c = canvas.Back.GetPixel(64, 64), d = canvas.Back.GetPixel(200, 200);
+                Assert.True(c.R > 200 && c.G < 60 && d.R > 200 && d.G < 60, "canvas shows the red window: " + c + " " + d);
+            }
             Assert.NotNull(p.Video);
-            server.StopView(p);
+            viewer.Invoke(new Action(viewer.Close));
+            ui.Join();
             red.Join();
 
             server.StartView(q, 75, 10);
@@ -189,7 +201,7 @@ namespace EdgeLink.Tests
         }
 
         [Fact]
-        public void ArrivingTextIsAppliedOnceAndNotEchoed()
+        public void ArrivingTextAndImagesAreAppliedOnceAndNotEchoed()
         {
             var cfg = new Config();
             var sent = new List<byte>();
@@ -200,6 +212,15 @@ namespace EdgeLink.Tests
             OnSta(() => text = Clipboard.GetText());
             Assert.Equal("from the main PC", text);
             clip.NotifyLocalChange();          // the change our own apply caused
+
+            // After an image arrives, this PC's clipboard can be read and holds an image.
+            var ms = new MemoryStream();
+            using (var bmp = new Bitmap(8, 8)) bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            clip.HandleMessage(Msg.ClipImage, ms.ToArray());
+            bool image = false;
+            OnSta(() => { try { image = Clipboard.ContainsImage(); } catch (ArgumentException) { } });
+            Assert.True(image);
+
             OnSta(() => Clipboard.SetText("typed here"));
             clip.NotifyLocalChange();          // a real local copy
             Until(() => { lock (sent) return sent.Count == 1; });

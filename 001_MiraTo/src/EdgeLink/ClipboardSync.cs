@@ -146,7 +146,7 @@ namespace EdgeLink
                         {
                             // Signed as this PC will read it back, re-encoded.
                             lastSig = "i:" + Hash(Png(img));
-                            OnSta(delegate { Clipboard.SetImage(img); });
+                            OnSta(delegate { Clipboard.SetImage(new Bitmap(img)); });
                         }
                         break;
                     }

@@ -194,6 +194,7 @@ internal sealed class ViewerForm : Form
                         {
                             // SourceCopy replaces the pixels instead of blending them.
                             g.CompositingMode = CompositingMode.SourceCopy;
+                            g.SetClip(new Rectangle(x, y, img.Width, img.Height));
                             g.DrawImageUnscaled(img, x, y);
                         }
                     }

@@ -252,8 +252,9 @@ int VsiLayerBlend(const ImageData *top, const ImageData *bottom, ImageData *dst,
 /* A block is stretched at most this much, so flat blocks keep their noise low. */
 #define MIN_SPAN 48
 
-/* Inside rect: each block (with its frame around it) is stretched to full
- * contrast, the gradient is taken, passed through a response curve centred on
+/* Inside rect: the gradient is taken and stretched to full contrast by the
+ * span of the pixel's block (with its frame around it), so flat areas stay
+ * flat across block borders. It is passed through a response curve centred on
  * the inflection point and the low/high table, broken edges are joined once
  * per repeat, and the result is inverted when asked. */
 int VsiCircuitSimulationFilter(const ImageData *src, ImageData *dst, Rect r, int block, int frame, int inflection, int tl, int th, int loops, int invert)
@@ -276,14 +277,14 @@ int VsiCircuitSimulationFilter(const ImageData *src, ImageData *dst, Rect r, int
                 for (int x = bx - frame; x < bx + block + frame; x++)
                     if (x >= 0 && y >= 0 && x < w && y < h) { int c = g[y * w + x]; if (c < lo) lo = c; if (c > hi) hi = c; }
             for (int y = by; y < by + block && y < h; y++)
-                for (int x = bx; x < bx + block && x < w; x++) s[y * w + x] = (g[y * w + x] - lo) * 255 / (hi - lo < MIN_SPAN ? MIN_SPAN : hi - lo);
+                for (int x = bx; x < bx + block && x < w; x++) s[y * w + x] = hi - lo < MIN_SPAN ? MIN_SPAN : hi - lo;
         }
     for (int y = 0; y < h; y++)
         for (int x = 0; x < w; x++) {
             int xl = x > 0 ? x - 1 : x, xr = x < w - 1 ? x + 1 : x, yu = y > 0 ? y - 1 : y, yd = y < h - 1 ? y + 1 : y;
-            int gx = s[yu * w + xr] + 2 * s[y * w + xr] + s[yd * w + xr] - s[yu * w + xl] - 2 * s[y * w + xl] - s[yd * w + xl];
-            int gy = s[yd * w + xl] + 2 * s[yd * w + x] + s[yd * w + xr] - s[yu * w + xl] - 2 * s[yu * w + x] - s[yu * w + xr];
-            double m = (abs(gx) + abs(gy)) / 8.0;
+            int gx = g[yu * w + xr] + 2 * g[y * w + xr] + g[yd * w + xr] - g[yu * w + xl] - 2 * g[y * w + xl] - g[yd * w + xl];
+            int gy = g[yd * w + xl] + 2 * g[yd * w + x] + g[yd * w + xr] - g[yu * w + xl] - 2 * g[yu * w + x] - g[yu * w + xr];
+            double m = (abs(gx) + abs(gy)) / 8.0 * 255.0 / s[y * w + x];
             double c = 255.0 / (1.0 + exp(-(m - inflection) / 8.0));
             int o = tl >= th ? (c >= tl ? 255 : 0) : (int)((c - tl) * 255.0 / (th - tl));
             v[y * w + x] = o < 0 ? 0 : o > 255 ? 255 : o;

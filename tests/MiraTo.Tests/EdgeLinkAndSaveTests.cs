@@ -50,7 +50,7 @@ namespace MiraTo.Tests
         }
 
         [Fact]
-        public void EdgeLinkDialogWithoutImagesEditsParametersOnly()
+        public void EdgeLinkDialogWithoutImagesEditsAndSavesParametersOnly()
         {
             using (var f = new FormEdgeLink(null, null))
             {
@@ -58,6 +58,16 @@ namespace MiraTo.Tests
                 Assert.False(panel.Controls.OfType<Button>().Single(b => b.Text == "Preview").Enabled);
                 Assert.True(panel.Controls.OfType<Button>().Single(b => b.Text == "OK").Enabled);
                 Assert.Equal(panel.Width + 20, f.Width);
+
+                // OK keeps the parameters and saves them: edge strength 200 is stored as 55.
+                string path = Application.StartupPath + @"\ProfileElink.xml";
+                File.Delete(path);
+                f.Show();
+                ((TrackBar)f.Controls.Find("trackEdgeStrength", true).Single()).Value = 200;
+                panel.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                Assert.Equal(55, f.Parameter.TableHigh);
+                Assert.Equal(55, new MiraTo.Profile.Xml(path).GetValue("Elink", "TableHigh", 0));
+                File.Delete(path);
             }
         }
 

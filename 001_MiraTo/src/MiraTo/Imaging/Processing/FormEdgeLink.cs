@@ -894,7 +894,7 @@ namespace MiraTo.Imaging.Processing
                 }
             }
 
-            if(isChanged)
+            if(isChanged && (srcImage != null))
             {
                 UpdatePreview();
 	        }

@@ -249,7 +249,7 @@ int VsiLayerBlend(const ImageData *top, const ImageData *bottom, ImageData *dst,
 
 /* ---- edge link ("circuit simulation") filter ------------------------------ */
 
-/* A block is stretched at most this much, so flat blocks keep their noise low. */
+/* A block's span counts as at least this, so flat blocks keep their noise low. */
 #define MIN_SPAN 48
 
 /* Inside rect: the gradient is taken and stretched to full contrast by the

@@ -206,14 +206,14 @@ int AddClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
 int RemoveClipboardFormatListener(void *hwnd) { (void)hwnd; return 1; }
 
 /* No cursor can be made here: NULL, as CreateCursor gives when it fails, and
- * callers keep the default cursor. */
+ * callers keep the default cursor. Setting a NULL cursor fails in turn. */
 void *CreateCursor(void *inst, int hx, int hy, int w, int h, const void *and_plane, const void *xor_plane)
 {
     (void)inst; (void)hx; (void)hy; (void)w; (void)h; (void)and_plane; (void)xor_plane;
     return NULL;
 }
 
-int SetSystemCursor(void *cursor, uint32_t id) { (void)cursor; (void)id; return 1; }
+int SetSystemCursor(void *cursor, uint32_t id) { (void)id; return cursor != NULL; }
 int SystemParametersInfo(uint32_t action, uint32_t param, void *pv, uint32_t ini)
 {
     (void)action; (void)param; (void)pv; (void)ini;

@@ -147,10 +147,11 @@ BIH *VsiAllocDibHeaderFromImageData(const ImageData *d)
 
 void *VsiFreeDibHeader(void *h) { free(h); return NULL; }
 
-/* The DIB bits are the image's own pixels, so what is drawn follows every change. */
+/* The DIB bits are the image's own pixels, so what is drawn follows every change;
+ * VsiFreeImageData frees them. */
 void *VsiGetDibData(ImageData *d) { return d ? d->scan0 : NULL; }
 
-int VsiFreeDibData(void *bits) { free(bits); return 1; }
+int VsiFreeDibData(void *bits) { (void)bits; return 1; }
 
 int VsiCopyImageData(const ImageData *s, ImageData *d)
 {

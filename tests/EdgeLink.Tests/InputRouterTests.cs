@@ -113,6 +113,13 @@ namespace EdgeLink.Tests
                 // Row by row, left to right: (1,1) then (3,1), then back to this PC.
                 Assert.Equal(new Peer[] { left, right, null }, order);
 
+                // A peer that has gone offline is stepped over.
+                left.Alive = false;
+                Win32Stub.StubKeyEvent(Native.WM_KEYDOWN, 0x91, 0x46, 0);
+                Win32Stub.StubKeyEvent(0x0101, 0x91, 0x46, 0);
+                Assert.Same(right, r.ActivePeer);
+                r.ForceLocal();
+
                 cfg.ScrollLockHotkey = false;
                 Assert.Equal(IntPtr.Zero, Win32Stub.StubKeyEvent(Native.WM_KEYDOWN, 0x91, 0x46, 0));
                 Win32Stub.StubKeyEvent(0x0101, 0x91, 0x46, 0);

@@ -89,7 +89,29 @@ namespace MiraTo.Tests
                 Assert.True(ws.DoProcessing(src, src, seg, display));
                 Assert.Equal(1, Regions(seg));
                 Assert.False(ws.DoProcessing(src, null, seg, display));
+
+                // The dialog without a filter image segments the source, preview after preview.
+                using (var f = new FormSegmentation(src, null, seg))
+                {
+                    for (int i = 0; i < 2; i++)
+                    {
+                        f.UpdatePreview(new WatershedParameter(1, 10, 255));
+                        Assert.Equal(2, Regions(seg));
+                    }
+                }
             }
+
+            // OK keeps the high water level stored in the settings.
+            string path = System.Windows.Forms.Application.StartupPath + @"\ProfileSegmentation.xml";
+            File.Delete(path);
+            new MiraTo.Profile.Xml(path).SetValue("Segmentation", "WaterLevelHigh", 200);
+            using (var f = new FormSegmentation(null, null, null))
+            {
+                f.Show();
+                ((System.Windows.Forms.Button)f.Controls.Find("buttonOK", true)[0]).PerformClick();
+            }
+            Assert.Equal(200, new MiraTo.Profile.Xml(path).GetValue("Segmentation", "WaterLevelHigh", 0));
+            File.Delete(path);
         }
     }
 }

@@ -53,6 +53,7 @@ namespace MiraTo.Tests
             {
                 Assert.Equal(new Size(30, 20), img.Size);
                 Assert.Equal(MiraTo.Imaging.PixelFormat.Pixel24bppBgr, img.PixelFormat);
+                Assert.Equal(24, img.BitCount);
                 Assert.Equal((uint)(16 * 8 << 16 | 3 * 12 << 8 | 200), ImagingTests.Raw(img, 16, 3));
                 for (int y = 0; y < 20; y++) for (int x = 0; x < 30; x++) Assert.Equal(ImagingTests.Raw(img, x, y), ImagingTests.Raw(copy, x, y));
             }
@@ -64,6 +65,11 @@ namespace MiraTo.Tests
                 Assert.InRange((int)(c & 255), 184, 216);
             }
             Assert.Null(VsImageData.FromFile(Path.Combine(dir, "missing.jpg")));
+
+            // Dispose frees the image itself: twenty 16 MB images leave the process no bigger.
+            long before = System.Diagnostics.Process.GetCurrentProcess().VirtualMemorySize64;
+            for (int i = 0; i < 20; i++) new VsImageData(2048, 2048, MiraTo.Imaging.PixelFormat.Pixel32bppGrayscale).Dispose();
+            Assert.True(System.Diagnostics.Process.GetCurrentProcess().VirtualMemorySize64 - before < 100L << 20);
         }
 
         [Fact]

@@ -270,8 +270,8 @@ namespace EdgeLink {
         // a row), wrapping back to local after the last one. The hand-off lands
         // dead-centre.
         private void Cycle() {
-            // Peers are ordered by row, then by column.
-            var order = allPeers();
+            // Live peers are ordered by row, then by column.
+            var order = allPeers().FindAll(x => x.Alive);
             order.Sort((a, b) => {
                 int ac, ar, bc, br;
                 cfg.TryGetCell(a.Id, out ac, out ar);

@@ -112,6 +112,8 @@ namespace EdgeLink
         [DllImport("user32.dll")]
         public static extern IntPtr CreateCursor(IntPtr hInst, int xHot, int yHot, int w, int h, byte[] andPlane, byte[] xorPlane);
         [DllImport("user32.dll")]
+        public static extern bool DestroyCursor(IntPtr cursor);
+        [DllImport("user32.dll")]
         private static extern bool SetSystemCursor(IntPtr cursor, uint id);
         [DllImport("user32.dll")]
         private static extern bool SystemParametersInfo(uint action, uint param, IntPtr pv, uint winIni);

@@ -161,6 +161,8 @@ namespace EdgeLink
                     string forgetId = who;
                     // Forget is saved before Changed fires, so listeners see the persisted layout.
                     menu.Items.Add("Forget this device", null, delegate { cfg.Forget(forgetId); cfg.Save(); Invalidate(); if (Changed != null) Changed(); });
+                    // Disposed once closed, after any click on it has run.
+                    menu.Closed += delegate { BeginInvoke(new MethodInvoker(menu.Dispose)); };
                     menu.Show(this, e.Location);
                 }
             }

@@ -393,6 +393,7 @@ internal sealed class ViewerForm : Form
         {
             if (canvas.Back != null) { canvas.Back.Dispose(); canvas.Back = null; }
         }
+        if (blankCursor != IntPtr.Zero) { Native.DestroyCursor(blankCursor); blankCursor = IntPtr.Zero; }
         base.OnFormClosing(e);
     }
 }

@@ -106,7 +106,7 @@ namespace MiraTo.Imaging
 		public const int DIB_PAL_COLORS			= 1;
 		public const int NULL_BRUSH				= 5;
 		public const int R2_XORPEN				= 7;
-		public const int BLACK_PEN				= 0;
+		public const int BLACK_PEN				= 7;
 		/// <summary>
 		/// Same value as RasterOperations.SRCCOPY, as a plain int.
 		/// </summary>

@@ -179,7 +179,7 @@ namespace MiraTo.Imaging {
 					IntPtr hOldBgBrush = GDI32.SelectObject(hMemDC, hBgBrush);
 					// Rectangle also outlines with the current pen. Extending it 10 pixels past
 					// the edges keeps the outline off the visible bitmap.
-					GDI32.Rectangle(hMemDC, 0, 0, clientRect.Width + 10, clientRect.Height + 10);
+					GDI32.Rectangle(hMemDC, -10, -10, clientRect.Width + 10, clientRect.Height + 10);
 					GDI32.SelectObject(hMemDC, hOldBgBrush);
 					GDI32.DeleteObject(hBgBrush);
 

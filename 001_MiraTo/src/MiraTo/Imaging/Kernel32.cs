@@ -22,10 +22,10 @@ namespace MiraTo.Imaging
 		public static extern int GlobalUnlock(IntPtr pMem);
 
 		[ DllImport("kernel32.dll", SetLastError = true) ]
-		public static extern int GlobalAlloc(enumAllocFlags AllocFlags, uint byteCount);
+		public static extern IntPtr GlobalAlloc(enumAllocFlags AllocFlags, uint byteCount);
 
 		[ DllImport("kernel32.dll", SetLastError = true) ]
-		public static extern int GlobalFree(IntPtr pMem);
+		public static extern IntPtr GlobalFree(IntPtr pMem);
 
 		/// <summary>
 		/// GHND is GMEM_MOVEABLE|GMEM_ZEROINIT (0x42); GPTR is GMEM_FIXED|GMEM_ZEROINIT, equal to

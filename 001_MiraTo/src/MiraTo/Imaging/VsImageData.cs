@@ -4,8 +4,8 @@ using IS3;
 namespace MiraTo.Imaging
 {
 	/// <summary>
-	/// Owns a DIB header and DIB data derived from a native image-data block; Dispose releases
-	/// those two.
+	/// Owns a native image-data block and the DIB header and DIB data derived from it; Dispose
+	/// releases all three.
 	/// </summary>
 	public class VsImageData : IDisposable 
 	{
@@ -81,7 +81,7 @@ namespace MiraTo.Imaging
 
 		public System.Drawing.Size Size { get { return new System.Drawing.Size(Width, Height); }}
 
-		public int BitCount { get { return data.BytesPerPixel; }}
+		public int BitCount { get { return data.BytesPerPixel * 8; }}
 
 		public int WidthBytes { get { return data.Stride; }}
 
@@ -102,11 +102,17 @@ namespace MiraTo.Imaging
 			{
 				VsiCommon.VsiFreeDibHeader(bitmapInfoHeader);
 				bitmapInfoHeader = IntPtr.Zero;
+				hDIB = IntPtr.Zero;
 			}
 			if (bitmapData != IntPtr.Zero)
 			{
 				VsiCommon.VsiFreeDibData(bitmapData);
 				bitmapData = IntPtr.Zero;
+			}
+			if (imageData != IntPtr.Zero)
+			{
+				VsiCommon.VsiFreeImageData(imageData);
+				imageData = IntPtr.Zero;
 			}
 		}
 

@@ -10,8 +10,8 @@ namespace MiraTo.Imaging.Processing {
             get {
                 return parameter;
             }
-            // Null is accepted here, but DoProcessing then fails on the trace call; the instance
-            // is kept by reference, so later changes to it affect the next run.
+            // Null is accepted here, and DoProcessing then returns false; the instance is kept by
+            // reference, so later changes to it affect the next run.
             set {
                 parameter = value;
             }
@@ -23,6 +23,9 @@ namespace MiraTo.Imaging.Processing {
         /// <param name="destImage">[out] 出力画像</param>
         /// <returns>成功なら true。失敗なら false</returns>
         public bool DoProcessing(VsImageData srcImage, VsImageData destImage) {
+            if (parameter == null) {
+                return false;
+            }
             // パラメータのトレース
             parameter.TraceParamters();
             // 回路シミュレーションフィルタの実行

@@ -149,7 +149,7 @@ namespace MiraTo.Imaging.Processing {
         /// </summary>
         /// <returns>ハッシュ値</returns>
         public override int GetHashCode() {
-            return base.GetHashCode ();
+            return EdgeType ^ (BlockSize << 2) ^ (FrameSize << 12) ^ (Inflection << 16) ^ (TableLow << 20) ^ (TableHigh << 24) ^ (Repeat << 28);
         }
         /// <summary>
         /// 各パラメータの状態を出力します。（Debug Only）

@@ -914,6 +914,8 @@ namespace MiraTo.Imaging.Processing
 				checkDispSource.Checked = false;
 			}
 			catch{
+				// A failed preview leaves no result, so OK processes again.
+				_previewParameter = null;
 			}
 		}
 		

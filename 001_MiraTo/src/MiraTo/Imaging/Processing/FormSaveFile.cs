@@ -188,7 +188,7 @@ namespace MiraTo.Imaging.Processing
 			this.buttonOk.AccessibleName = resources.GetString("buttonOk.AccessibleName");
 			this.buttonOk.Anchor = ((System.Windows.Forms.AnchorStyles)(resources.GetObject("buttonOk.Anchor")));
 			this.buttonOk.BackgroundImage = ((System.Drawing.Image)(resources.GetObject("buttonOk.BackgroundImage")));
-			this.buttonOk.DialogResult = System.Windows.Forms.DialogResult.OK;
+			this.buttonOk.DialogResult = System.Windows.Forms.DialogResult.None;
 			this.buttonOk.Dock = ((System.Windows.Forms.DockStyle)(resources.GetObject("buttonOk.Dock")));
 			this.buttonOk.Enabled = ((bool)(resources.GetObject("buttonOk.Enabled")));
 			this.buttonOk.FlatStyle = ((System.Windows.Forms.FlatStyle)(resources.GetObject("buttonOk.FlatStyle")));
@@ -342,7 +342,9 @@ namespace MiraTo.Imaging.Processing
 									p += 4;
 								}
 
-								IS3.Write.IS3WriteBMP( file, dest.Scan0, (uint)dest.Width, (uint)dest.Height, (uint)(dest.BytesPerPixel*8), (uint)nPaletteNum, palette, ref dpiStruct, 0 );							}
+								IS3.Write.IS3WriteBMP( file, dest.Scan0, (uint)dest.Width, (uint)dest.Height, (uint)(dest.BytesPerPixel*8), (uint)nPaletteNum, palette, ref dpiStruct, 0 );
+								Kernel32.GlobalFree( palette );
+							}
 							else
 							{
 								IS3.Write.IS3WriteBMP( file, dest.Scan0, (uint)dest.Width, (uint)dest.Height, (uint)(dest.BytesPerPixel*8), 0, IntPtr.Zero, ref dpiStruct, 0 );
@@ -367,10 +369,10 @@ namespace MiraTo.Imaging.Processing
 						int ret = MiraTo.Imaging.VsiProcessing.VsiWatershedOverlayToBinary
 							( segmentationImage.ImageData, overlay2Bin.ImageData );
 
-						// A zero result only shows a message. The copy is still written
-						// afterwards.
+						// A zero result shows a message and writes nothing.
 						if(ret == 0){
 							MessageBox.Show( "error" );
+							return false;
 						}
 
 						// ファイルをオープンする。
@@ -401,6 +403,7 @@ namespace MiraTo.Imaging.Processing
 						}
 
 						IS3.Write.IS3WriteBMP( file, overlay2Bin.Scan0, (uint)overlay2Bin.Width, (uint)overlay2Bin.Height, (uint)(overlay2Bin.BytesPerPixel*8), (uint)nPaletteNum, palette, ref dpiStruct, 0 );
+						Kernel32.GlobalFree( palette );
 						Source.IS3CloseDest(file);
 					
 					}
@@ -416,6 +419,7 @@ namespace MiraTo.Imaging.Processing
 
 						if(ret == 0){
 							MessageBox.Show( "error" );
+							return false;
 						}
 				
 						// No file path is used here, and the method returns true after the
@@ -523,7 +527,9 @@ namespace MiraTo.Imaging.Processing
 			this._saveParam.FilePath = filePath;
 			this._saveParam.FormatType = formatType;
 
-			DoProcessing();
+			// The dialog closes with OK only once something is saved.
+			if( DoProcessing() )
+				this.DialogResult = DialogResult.OK;
 		}
 
 		private void FormSaveFile_Load(object sender, System.EventArgs e)

@@ -47,6 +47,7 @@ namespace MiraTo.Imaging.Processing
 		private VsImageData filterImage		= null;						// ÉGÉbÉWã≠í≤çœÇ›âÊëú
 		private VsImageData segmentationImage	= null;						// Ç≠Ç ÇÁÇµâÊëú
 		private VsImageData displayImage		= null;						// âÊñ è„Ç…ï\é¶Ç∑ÇÈâÊëú
+		private VsImageData ownFilterImage	= null;
 		private PreviewPanel previewPanel;								// ÉeÉXÉgâÊñ èÓïÒÉpÉlÉã
 
 		private MiraTo.Profile.Profile _profile;						// ADD 2012/02/25
@@ -82,11 +83,11 @@ namespace MiraTo.Imaging.Processing
 			displayImage = new VsImageData(srcImage.Size, PixelFormat.Pixel24bppBgr);
 
 
-			// Without a filter image, the background falls back to displayImage itself, which
-			// keeps the null guard in UpdateDisplayImage from hiding the preview; with the filter
-			// box checked, the blend then reads from the buffer it writes.
+			// Without a filter image, the filter is a copy of the source owned by this form, which
+			// keeps the null guard in UpdateDisplayImage from hiding the preview and leaves the
+			// edge-link button a buffer of its own to write.
 			if(filterImage == null)									// MOD 2012/02/13	Ωﬁª ﬂ›∏ò›Ïñhé~
-				filterImage = displayImage;
+				filterImage = ownFilterImage = srcImage.Copy();
 
 			checkDispFilter.Checked	= true;
 
@@ -110,10 +111,12 @@ namespace MiraTo.Imaging.Processing
 		/// <param name="disposing"></param>
 		protected override void Dispose( bool disposing )
 		{
-			// displayImage is created by this form, so it is disposed here; the images passed in
-			// belong to the caller and are left alone.
+			// displayImage and a filter copy are created by this form, so they are disposed here;
+			// the images passed in belong to the caller and are left alone.
 			if(displayImage != null)
 				displayImage.Dispose();
+			if(ownFilterImage != null)
+				ownFilterImage.Dispose();
 
 			if( disposing )
 				if (components != null) 
@@ -617,10 +620,11 @@ namespace MiraTo.Imaging.Processing
 		private WatershedParameter GetDialogItem()
 		{
 			WatershedParameter param = new WatershedParameter();
-			// Only the low water level and border type come from the controls; the other fields
-			// keep WatershedParameter's defaults, so the high level loaded from the settings file
-			// is replaced on OK.
+			// Only the low water level and border type come from the controls; the high level is
+			// kept from the current parameter, so the one loaded from the settings file stays.
 			param.WaterLevelLow		= trackSegment.Value;
+			if(_watershedParam != null)
+				param.WaterLevelHigh	= _watershedParam.WaterLevelHigh;
 
 			if(rdoBorderIsBright.Checked)
 				param.BorderIsBright	= 1;

@@ -16,11 +16,13 @@ namespace MiraTo.Imaging.Processing {
 
 		/// <summary>
 		/// Runs segmentation on filterImage, then blends the segmentation over srcImage into
-		/// displayImage. Returns false if any image is null or either native call returns 0.
+		/// displayImage. Returns false if Parameter or any image is null or either native call
+		/// returns 0.
 		/// </summary>
 		public bool DoProcessing(VsImageData srcImage, VsImageData filterImage, VsImageData segmentationImage, VsImageData displayImage) {
 			bool ret = false;
-			// Parameter must be assigned first; it is used before the image null checks.
+			if( this.parameter == null )
+				return( ret );
 			this.parameter.TraceParamters();
 			if( srcImage != null && filterImage != null && segmentationImage != null && displayImage != null ) {
 				double dAlpha = 1.0;

@@ -98,7 +98,7 @@ namespace MiraTo.Imaging.Processing {
 		}
 		                
 		public override int GetHashCode() {
-			return base.GetHashCode ();
+			return( this.BorderIsBright ^ (this.WaterLevelLow << 8) ^ (this.WaterLevelHigh << 16) );
 		}
 		#endregion
 

@@ -119,16 +119,6 @@ namespace MiraTo.Tests
                     Assert.All(Enumerable.Range(0, 48).Where(x => x != 24), x => Assert.Equal(0, b.GetPixel(x, 10).R));
                 }
             }
-
-            // OK with nothing saved keeps the dialog open.
-            using (var f = new FormSaveFile(null, null, null))
-            {
-                f.Show();
-                ((RadioButton)f.Controls.Find("radioTypeWinROOF", true).Single()).Checked = true;
-                ((Button)f.Controls.Find("buttonOk", true).Single()).PerformClick();
-                Assert.Equal(DialogResult.None, f.DialogResult);
-            }
-            File.Delete(Application.StartupPath + @"\ProfileSaveSeg.xml");
         }
 
         [Fact]

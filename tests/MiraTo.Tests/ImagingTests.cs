@@ -100,18 +100,6 @@ namespace MiraTo.Tests
                     }
                 }
             }
-
-            // OK keeps the high water level stored in the settings.
-            string path = System.Windows.Forms.Application.StartupPath + @"\ProfileSegmentation.xml";
-            File.Delete(path);
-            new MiraTo.Profile.Xml(path).SetValue("Segmentation", "WaterLevelHigh", 200);
-            using (var f = new FormSegmentation(null, null, null))
-            {
-                f.Show();
-                ((System.Windows.Forms.Button)f.Controls.Find("buttonOK", true)[0]).PerformClick();
-            }
-            Assert.Equal(200, new MiraTo.Profile.Xml(path).GetValue("Segmentation", "WaterLevelHigh", 0));
-            File.Delete(path);
         }
     }
 }

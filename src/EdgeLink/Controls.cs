@@ -523,8 +523,8 @@ namespace EdgeLink
             using (var b = new SolidBrush(Color.FromArgb(a, Theme.Card2))) Gfx.FillRound(g, b, rect, 10f);
             using (var p = new Pen(Color.FromArgb(a, Theme.Border))) Gfx.DrawRound(g, p, rect, 10f);
             var color = Color.FromArgb(a, Theme.Text);
-            Gfx.Text(g, "\uE738", Theme.Icons(10f), color, new RectangleF(0, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
-            Gfx.Text(g, "\uE710", Theme.Icons(10f), color, new RectangleF(w - 38, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
+            Gfx.Text(g, Theme.GMinus, Theme.Icons(10f), color, new RectangleF(0, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
+            Gfx.Text(g, Theme.GPlus, Theme.Icons(10f), color, new RectangleF(w - 38, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
             Gfx.Text(g, value + Suffix, Theme.Font(10f, true), color, new RectangleF(38, 0, w - 76, h), StringAlignment.Center, StringAlignment.Center);
         }
     }

@@ -194,7 +194,7 @@ namespace EdgeLink
 
             navs = new NavItem[5];
             string[] names = { "Home", "Screens", "Activity", "Account", "Settings" };
-            string[] glyphs = { "\uE80F", "\uE7F4", "\uE9D9", "\uE77B", "\uE713" };
+            string[] glyphs = { Theme.GHome, Theme.GMonitor, Theme.GActivity, Theme.GAccount, Theme.GSettings };
             for (int i = 0; i < 5; i++)
             {
                 NavItem n = new NavItem();
@@ -216,7 +216,7 @@ namespace EdgeLink
             btnStart = new Btn();
             btnStart.Kind = BtnKind.Primary;
             btnStart.Text = "Start sharing";
-            btnStart.Glyph = "\uE768";
+            btnStart.Glyph = Theme.GPlay;
             btnStart.SetBounds(16, 570, 200, 50);
             btnStart.Click += delegate { if (running) StopSharing(); else StartSharing(); };
             side.Controls.Add(btnStart);
@@ -251,7 +251,7 @@ namespace EdgeLink
             homeSub = Build.Label(p, "", 10f, false, Theme.Muted, 28, 56, 690, 22);
 
             chMain = new Choice();
-            chMain.Glyph = "\uE7F4";
+            chMain.Glyph = Theme.GMonitor;
             chMain.Title = "Main PC";
             chMain.Desc = "I use this PC's mouse and keyboard";
             chMain.SetBounds(28, 90, 340, 70);
@@ -259,7 +259,7 @@ namespace EdgeLink
             p.Controls.Add(chMain);
 
             chClient = new Choice();
-            chClient.Glyph = "\uE7F8";
+            chClient.Glyph = Theme.GLaptop;
             chClient.Title = "Client PC";
             chClient.Desc = "This PC is controlled by the main PC";
             chClient.SetBounds(380, 90, 340, 70);
@@ -286,7 +286,7 @@ namespace EdgeLink
 
             btnCopy = new Btn();
             btnCopy.Text = "Copy";
-            btnCopy.Glyph = "\uE8C8";
+            btnCopy.Glyph = Theme.GCopy;
             btnCopy.SetBounds(362, 66, 100, 40);
             btnCopy.Click += delegate
             {
@@ -297,7 +297,7 @@ namespace EdgeLink
 
             btnNew = new Btn();
             btnNew.Text = "New key";
-            btnNew.Glyph = "\uE72C";
+            btnNew.Glyph = Theme.GRefresh;
             btnNew.SetBounds(470, 66, 120, 40);
             // A new key can be made only while stopped, because connected peers are using the
             // current key.
@@ -367,7 +367,7 @@ namespace EdgeLink
 
             Btn reset = new Btn();
             reset.Text = "Reset layout";
-            reset.Glyph = "\uE72C";
+            reset.Glyph = Theme.GRefresh;
             reset.SetBounds(584, 438, 136, 40);
             reset.Click += delegate
             {
@@ -432,7 +432,7 @@ namespace EdgeLink
             btnSignIn = new Btn();
             btnSignIn.Kind = BtnKind.Primary;
             btnSignIn.Text = "Sign in";
-            btnSignIn.Glyph = "\uE77B";
+            btnSignIn.Glyph = Theme.GAccount;
             btnSignIn.SetBounds(22, 160, 170, 46);
             btnSignIn.Click += delegate { DoSignIn(); };
             cardSignIn.Controls.Add(btnSignIn);
@@ -471,7 +471,7 @@ namespace EdgeLink
 
             btnCheck = new Btn();
             btnCheck.Text = "Check license now";
-            btnCheck.Glyph = "\uE72C";
+            btnCheck.Glyph = Theme.GRefresh;
             btnCheck.SetBounds(264, 178, 200, 46);
             btnCheck.Click += delegate { BackgroundLicenseCheck(true); };
             cardLicense.Controls.Add(btnCheck);
@@ -575,7 +575,7 @@ namespace EdgeLink
             gSignIn = new Btn();
             gSignIn.Kind = BtnKind.Primary;
             gSignIn.Text = "Sign in";
-            gSignIn.Glyph = "\uE77B";
+            gSignIn.Glyph = Theme.GAccount;
             gSignIn.Pt = 10.5f;
             gSignIn.SetBounds(500, 362, 400, 52);
             gSignIn.Click += delegate { DoSignIn(); };
@@ -590,7 +590,7 @@ namespace EdgeLink
 
             gCheck = new Btn();
             gCheck.Text = "Check again";
-            gCheck.Glyph = "\uE72C";
+            gCheck.Glyph = Theme.GRefresh;
             gCheck.SetBounds(704, 430, 196, 46);
             gCheck.Click += delegate { BackgroundLicenseCheck(true); };
             gate.Controls.Add(gCheck);
@@ -972,7 +972,7 @@ namespace EdgeLink
 
             adminState = new Txt(); adminState.SetBounds(0, 0, 150, 36); adminState.Align = StringAlignment.Far;
             btnAdmin = new Btn();
-            btnAdmin.Text = "Restart as admin"; btnAdmin.Glyph = "\uEA18";
+            btnAdmin.Text = "Restart as admin"; btnAdmin.Glyph = Theme.GShield;
             btnAdmin.SetBounds(0, 0, 170, 36);
             btnAdmin.Click += delegate
             {
@@ -1378,7 +1378,7 @@ namespace EdgeLink
         private void SetRunningUi()
         {
             btnStart.Text = running ? "Stop sharing" : "Start sharing";
-            btnStart.Glyph = running ? "\uE71A" : "\uE768";
+            btnStart.Glyph = running ? Theme.GStop : Theme.GPlay;
             btnStart.Kind = running ? BtnKind.Ghost : BtnKind.Primary;
             btnStart.Invalidate();
             fPort.Enabled = fName.Enabled = !running;

@@ -23,15 +23,15 @@ namespace EdgeLink
         public event Action<Peer> ViewDenied;
 
         /// <summary>
-        /// Asks the client on the input channel (type 30) to open the viewer: quality in bytes 0-3,
-        /// fps in bytes 4-7. A failed send is ignored; a refusal arrives later as type 32 and
+        /// Asks the client on the input channel (ViewStart) to open the viewer: quality in bytes 0-3,
+        /// fps in bytes 4-7. A failed send is ignored; a refusal arrives later as ViewDenied and
         /// raises ViewDenied.
         /// </summary>
         public void StartView(Peer p, int quality, int fps)
         {
             byte[] req = new byte[8];
             Wire.PutInt(req, 0, quality); Wire.PutInt(req, 4, fps);
-            try { p.Input.Send(30, req, 0, 8); } catch { }
+            try { p.Input.Send(Msg.ViewStart, req, 0, 8); } catch { }
         }
         /// <summary>
         /// Disposing the video channel makes its receive loop in Serve end, and that loop's finally
@@ -39,7 +39,7 @@ namespace EdgeLink
         /// </summary>
         public void StopView(Peer p)
         {
-            try { p.Input.Send(31); } catch { }
+            try { p.Input.Send(Msg.ViewStop); } catch { }
             SecureChannel v = p.Video;
             if (v != null) try { v.Dispose(); } catch { }
         }
@@ -183,7 +183,7 @@ namespace EdgeLink
 
             if (kind == 2)
             {
-                if (type != 40) throw new InvalidDataException("no video hello");
+                if (type != Msg.VideoHello) throw new InvalidDataException("no video hello");
                 string id = Wire.ReadStr(payload);
                 Peer p = null;
                 // The viewer may connect a beat before the input channel does.
@@ -203,7 +203,7 @@ namespace EdgeLink
 
             if (kind == 0)
             {
-                if (type != 2) throw new InvalidDataException("no hello");
+                if (type != Msg.Hello) throw new InvalidDataException("no hello");
                 // An older client's hello may lack fields or id - report it as OLD
                 // instead of crashing on it, and never let it persist.
                 string name; int w, h; string id;
@@ -246,11 +246,11 @@ namespace EdgeLink
                 {
                     while (ch.Receive(out type, out payload))
                     {
-                        // Type 16 reports a new screen size. Payloads shorter than 8 bytes are
+                        // ScreenInfo reports a new screen size. Payloads shorter than 8 bytes are
                         // ignored.
-                        if (type == 16 && payload.Length >= 8) { p.W = Wire.GetInt(payload, 0); p.H = Wire.GetInt(payload, 4); Fire(); }
-                        else if (type == 32) { var vd = ViewDenied; if (vd != null) { try { vd(p); } catch { } } }
-                        else if (type == 4 && payload.Length >= 4)
+                        if (type == Msg.ScreenInfo && payload.Length >= 8) { p.W = Wire.GetInt(payload, 0); p.H = Wire.GetInt(payload, 4); Fire(); }
+                        else if (type == Msg.ViewDenied) { var vd = ViewDenied; if (vd != null) { try { vd(p); } catch { } } }
+                        else if (type == Msg.Pong && payload.Length >= 4)
                         { int rtt = Environment.TickCount - Wire.GetInt(payload, 0); if (rtt >= 0 && rtt < 60000) p.RttMs = rtt; }
                     }
                 }
@@ -258,7 +258,7 @@ namespace EdgeLink
                 return;
             }
 
-            if (type != 5) throw new InvalidDataException("no data hello");
+            if (type != Msg.DataHello) throw new InvalidDataException("no data hello");
             string did = Wire.ReadStr(payload);
             Peer dp = null;
             // The data channel may also arrive before the input hello; it waits up to 3 s, the
@@ -280,13 +280,13 @@ namespace EdgeLink
             finally { if (ReferenceEquals(dp.Data, ch)) dp.Data = null; ch.Dispose(); }
         }
 
-        // Clipboard is shared with every PC; traffic of type 20 and above is
+        // Clipboard is shared with every PC; traffic from ClipText on is
         // relayed onward to the rest of the group so a copy on one PC can be pasted
         // on any of them.
         void Relay(Peer from, byte type, byte[] payload)
         {
-            // Types below 20 are handled here only and are never forwarded.
-            if (type < 20) return;
+            // Types below ClipText are handled here only and are never forwarded.
+            if (type < Msg.ClipText) return;
             var list = Peers();
             foreach (Peer to in list)
             {
@@ -359,7 +359,7 @@ namespace EdgeLink
                     if (got)
                         for (int i = 0; i < items.Count; i++) Wire.SendInput(p.Input, items[i], dt);
                     if (Environment.TickCount - nextPing >= 2000)
-                    { nextPing = Environment.TickCount; Wire.PutInt(pp, 0, nextPing); p.Input.Send(3, pp, 0, 8); }
+                    { nextPing = Environment.TickCount; Wire.PutInt(pp, 0, nextPing); p.Input.Send(Msg.Ping, pp, 0, 8); }
                 }
                 catch (Exception) { Drop(p); break; }
                 items.Clear();

@@ -293,7 +293,7 @@ namespace EdgeLink
             }
             int iconAlpha = alpha;
             Color iconColor = Color.FromArgb(iconAlpha, main ? Color.White : (onlineClaimed ? Theme.Accent2 : Theme.Muted));
-            Gfx.Text(g, main ? "\uE7F4" : "\uE7F8", Theme.Icons(15), iconColor,
+            Gfx.Text(g, main ? Theme.GMonitor : Theme.GLaptop, Theme.Icons(15), iconColor,
                 new RectangleF(rect.X + Gap, rect.Y + 8, 26, 26), StringAlignment.Center, StringAlignment.Center);
             using (SolidBrush b = new SolidBrush(Color.FromArgb(alpha, dot)))
                 g.FillEllipse(b, rect.Right - 20, rect.Y + 15, 9, 9);
@@ -371,7 +371,7 @@ namespace EdgeLink
             int w = LW;
             if (Rows.Count == 0)
             {
-                Gfx.Text(g, "\uE7F8", Theme.Icons(22), Color.FromArgb(120, Theme.Muted),
+                Gfx.Text(g, Theme.GLaptop, Theme.Icons(22), Color.FromArgb(120, Theme.Muted),
                     new RectangleF(0, 4, w, 40), StringAlignment.Center, StringAlignment.Center);
                 Gfx.Text(g, EmptyTitle, Theme.Font(10.5f, true), Theme.Text,
                     new RectangleF(0, 46, w, 22), StringAlignment.Center, StringAlignment.Center);
@@ -387,7 +387,7 @@ namespace EdgeLink
                 RectangleF rect = new RectangleF(0.5f, y + 2.5f, w - 1.5f, RowH - 6);
                 using (SolidBrush b = new SolidBrush(Theme.Card2)) Gfx.FillRound(g, b, rect, 12);
                 using (SolidBrush b = new SolidBrush(row.Dot)) g.FillEllipse(b, 16, y + RowH / 2f - 5, 10, 10);
-                Gfx.Text(g, "\uE7F8", Theme.Icons(15), Theme.Accent2,
+                Gfx.Text(g, Theme.GLaptop, Theme.Icons(15), Theme.Accent2,
                     new RectangleF(38, y, 30, RowH), StringAlignment.Center, StringAlignment.Center);
 
                 // On buttoned rows, the right-side text ends at w-144, 10 units before the button

@@ -70,7 +70,7 @@ internal sealed class ViewerForm : Form
         status = Build.Label(bar, "Connecting…", 8.5f, false, Theme.Muted, 16, 28, 460, 18);
         btnFull = new Btn(); btnFull.Text = "Full screen"; btnFull.Pt = 9f; btnFull.SetBounds(0, 8, 110, 36);
         btnQuality = new Btn(); btnQuality.Text = "Balanced"; btnQuality.Pt = 9f; btnQuality.SetBounds(0, 8, 104, 36);
-        btnControl = new Btn(); btnControl.Text = "Control"; btnControl.Glyph = "\uE765"; btnControl.Pt = 9f; btnControl.SetBounds(0, 8, 112, 36);
+        btnControl = new Btn(); btnControl.Text = "Control"; btnControl.Glyph = Theme.GKeyboard; btnControl.Pt = 9f; btnControl.SetBounds(0, 8, 112, 36);
         bar.Controls.Add(btnFull);
         bar.Controls.Add(btnQuality);
         bar.Controls.Add(btnControl);

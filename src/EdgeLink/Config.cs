@@ -22,7 +22,7 @@ namespace EdgeLink
         // under a fixed default that's valid everywhere.
         public static string NewKey() {
             byte[] b = new byte[16];
-            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(b);
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
             const string alpha = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
             var sb = new StringBuilder();
             // 16 bytes give four groups of four symbols, 19 characters in all. The 31-symbol
@@ -107,8 +107,8 @@ namespace EdgeLink
                 foreach (Slot s in slots)
                     if (s.Id == id) { if (s.Name != name) s.Name = name; return false; }
                 int bestC = -1, bestR = -1, best = int.MaxValue;
-                for (int r = 0; r < 3; r++)
-                    for (int c = 0; c < 5; c++)
+                for (int r = 0; r < GridRows; r++)
+                    for (int c = 0; c < GridCols; c++)
                         if (!OccupiedLocked(c, r))
                         {
                             // The cost is 2 per column and 3 per row, so side neighbours beat

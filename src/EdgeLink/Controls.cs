@@ -614,7 +614,7 @@ namespace EdgeLink
         /// Left, right and middle map to 0, 1 and 2. Any other button returns -1, and callers drop
         /// it.
         /// </summary>
-        static int Btn(MouseButtons b)
+        static int ButtonIndex(MouseButtons b)
         {
             if (b == MouseButtons.Left) return 0;
             if (b == MouseButtons.Right) return 1;
@@ -626,7 +626,7 @@ namespace EdgeLink
         {
             // Taking focus on press lets this control receive the wheel messages that feed Wheel.
             Focus();
-            int x, y, b = Btn(e.Button);
+            int x, y, b = ButtonIndex(e.Button);
             if (Control && b >= 0 && ButtonChanged != null && ToRemote(e, out x, out y))
             {
                 // The position goes out before the press, so the remote button goes down where the
@@ -639,7 +639,7 @@ namespace EdgeLink
 
         protected override void OnMouseUp(MouseEventArgs e)
         {
-            int b = Btn(e.Button);
+            int b = ButtonIndex(e.Button);
             // The release is sent without a position check, so a press dragged off the picture
             // still gets its matching release.
             if (Control && b >= 0 && ButtonChanged != null) ButtonChanged(b, false);

@@ -69,7 +69,7 @@ namespace EdgeLink {
             try {
                 string o;
                 // Exit code 0 means the scheduler started the task, not that the app came up.
-                return Run("schtasks.exe", @"/run /tn ""EdgeLink\Open""", out o) == 0;
+                return Run("schtasks.exe", "/run /tn \"" + TaskOpen + "\"", out o) == 0;
             } catch { return false; }
         }
 
@@ -77,7 +77,7 @@ namespace EdgeLink {
             try {
                 string o;
                 // The result is ignored; a missing task leaves autostart unchanged.
-                Run("schtasks.exe", @"/change /tn ""EdgeLink\Autostart"" " + (on ? "/enable" : "/disable"), out o);
+                Run("schtasks.exe", "/change /tn \"" + TaskAuto + "\" " + (on ? "/enable" : "/disable"), out o);
             } catch { }
         }
 

@@ -144,7 +144,7 @@ namespace EdgeLink {
             // Control goes back first so the peer receives its button-release and leave messages
             // while the hooks are still running.
             ForceLocal();
-            if (threadId != 0) Native.PostThreadMessage(threadId, (uint)Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
+            if (threadId != 0) Native.PostThreadMessage(threadId, Native.WM_QUIT, IntPtr.Zero, IntPtr.Zero);
             // The wait is bounded because the hook thread is a background thread.
             if (thread != null) thread.Join(1000);
         }
@@ -356,12 +356,11 @@ namespace EdgeLink {
                 if (!remote || p == null) return;
                 int nx = vx + dx, ny = vy + dy;
                 int crossed = -1;
-                // These codes are cast to Edge, so they must equal Edge's left, right, up and down
-                // values. TryCross applies Dx/Dy to them.
-                if (nx < 0) crossed = 0;
-                else if (nx > cw - 1) crossed = 1;
-                else if (ny < 0) crossed = 2;
-                else if (ny > ch - 1) crossed = 3;
+                // TryCross applies Dx/Dy to the edge crossed.
+                if (nx < 0) crossed = (int)Edge.Left;
+                else if (nx > cw - 1) crossed = (int)Edge.Right;
+                else if (ny < 0) crossed = (int)Edge.Up;
+                else if (ny > ch - 1) crossed = (int)Edge.Down;
 
                 // If nothing lies across the edge, the pointer stops at the peer's border.
                 if (crossed >= 0 && TryCross((Edge)crossed, p)) return;
@@ -429,7 +428,7 @@ namespace EdgeLink {
             // remote: consume real mouse input, forward it to the peer.
             // If the peer has gone away, drop back to local and let the input through.
             if (!p.Alive) { RecoverIfActivePeerDead(); return Native.CallNextHookEx(msHook, code, wParam, lParam); }
-            bool swallow = false;
+            bool passThrough = false;
 
             switch (msg) {
                 case Native.WM_MOUSEMOVE: {
@@ -444,18 +443,18 @@ namespace EdgeLink {
                     }
                     break;
                 }
-                case Native.WM_LBUTTONDOWN: swallow = !Button(p, 0, true); break;
-                case Native.WM_LBUTTONUP: swallow = !Button(p, 0, false); break;
-                case Native.WM_RBUTTONDOWN: swallow = !Button(p, 1, true); break;
-                case Native.WM_RBUTTONUP: swallow = !Button(p, 1, false); break;
-                case Native.WM_MBUTTONDOWN: swallow = !Button(p, 2, true); break;
-                case Native.WM_MBUTTONUP: swallow = !Button(p, 2, false); break;
+                case Native.WM_LBUTTONDOWN: passThrough = !Button(p, 0, true); break;
+                case Native.WM_LBUTTONUP: passThrough = !Button(p, 0, false); break;
+                case Native.WM_RBUTTONDOWN: passThrough = !Button(p, 1, true); break;
+                case Native.WM_RBUTTONUP: passThrough = !Button(p, 1, false); break;
+                case Native.WM_MBUTTONDOWN: passThrough = !Button(p, 2, true); break;
+                case Native.WM_MBUTTONUP: passThrough = !Button(p, 2, false); break;
                 case Native.WM_XBUTTONDOWN:
                 case Native.WM_XBUTTONUP: {
                     // The high word of mouseData, at offset 8 after the point, holds the X button
                     // number. 1 maps to index 3 and anything else to 4.
                     int xb = (Marshal.ReadInt32(lParam, 8) >> 16) & 0xFFFF; // XBUTTON1/2
-                    swallow = !Button(p, xb == 1 ? 3 : 4, msg == Native.WM_XBUTTONDOWN);
+                    passThrough = !Button(p, xb == 1 ? 3 : 4, msg == Native.WM_XBUTTONDOWN);
                     break;
                 }
                 case Native.WM_MOUSEWHEEL: {
@@ -470,8 +469,8 @@ namespace EdgeLink {
                     break;
                 }
             }
-            // When swallow is true the event goes on to the next hook instead of being consumed.
-            if (swallow) return Native.CallNextHookEx(msHook, code, wParam, lParam);
+            // When passThrough is true the event goes on to the next hook instead of being consumed.
+            if (passThrough) return Native.CallNextHookEx(msHook, code, wParam, lParam);
             return (IntPtr)1; // consume
         }
 

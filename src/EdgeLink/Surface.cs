@@ -68,7 +68,7 @@ namespace EdgeLink
         /// hard-code those sums, so changing a size or the gap means changing them too.
         /// </summary>
         const int CellW = 118, CellH = 90, Gap = 10;
-        const int Cols = 5, Rows = 3;
+        const int Cols = Config.GridCols, Rows = Config.GridRows;
         readonly Config cfg;
         readonly Func<string, Peer> find;
         public event Action Changed;
@@ -291,8 +291,7 @@ namespace EdgeLink
                 using (Pen pen = new Pen(Color.FromArgb(alpha, !reachable ? Theme.Amber : (dropTarget ? Theme.Accent2 : Theme.Border)), !reachable ? 1.6f : 1))
                     Gfx.DrawRound(g, pen, fill, 12);
             }
-            int iconAlpha = alpha;
-            Color iconColor = Color.FromArgb(iconAlpha, main ? Color.White : (onlineClaimed ? Theme.Accent2 : Theme.Muted));
+            Color iconColor = Color.FromArgb(alpha, main ? Color.White : (onlineClaimed ? Theme.Accent2 : Theme.Muted));
             Gfx.Text(g, main ? Theme.GMonitor : Theme.GLaptop, Theme.Icons(15), iconColor,
                 new RectangleF(rect.X + Gap, rect.Y + 8, 26, 26), StringAlignment.Center, StringAlignment.Center);
             using (SolidBrush b = new SolidBrush(Color.FromArgb(alpha, dot)))

@@ -232,7 +232,7 @@ internal sealed class ViewerForm : Form
                 // Gives up after the sixth drop in a row with no rect drawn in between.
                 if (retries > 5)
                 {
-                    canvas.Message = "The screen link keeps dropping.\nCheck that the Windows Firewall allows EdgeLink (TCP port " + (ServerHost.VideoPortFor(server.Port)) + " on this PC), then close and reopen this window.";
+                    canvas.Message = "The screen link keeps dropping.\nCheck that the Windows Firewall allows EdgeLink (TCP port " + ServerHost.VideoPortFor(server.Port) + " on this PC), then close and reopen this window.";
                     status.Text = "Screen link unavailable";
                     canvas.Invalidate();
                     return;

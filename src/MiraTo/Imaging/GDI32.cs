@@ -99,8 +99,7 @@ namespace MiraTo.Imaging
 		}
 
 		/// <summary>
-		/// VsImageData.StretchDIBits passes this value as a literal 0, meaning the color table
-		/// holds RGB values.
+		/// The color table holds RGB values.
 		/// </summary>
 		public const int DIB_RGB_COLORS			= 0;
 		public const int DIB_PAL_COLORS			= 1;

@@ -143,8 +143,6 @@ namespace MiraTo.Imaging {
 				if(null != imageData ) {
 					int imgWidth	= imageData.Width;
 					int imgHeight	= imageData.Height;
-					int		imgBitCnt	= imageData.BitCount;
-					int     width		= imageData.Width;
 					int xScroll = this.AutoScrollPosition.X;
 					int yScroll = this.AutoScrollPosition.Y;
 
@@ -152,8 +150,7 @@ namespace MiraTo.Imaging {
 					uint nX = (uint)(dZoom * imgWidth );
 					uint nY = (uint)(dZoom * imgHeight);
 
-					Rectangle clientRect;
-					clientRect = ClientRectangle;
+					Rectangle clientRect = ClientRectangle;
 
 					//
 					//ダブルバッファ描画用の新しいデバイスコンテキストの作成
@@ -184,13 +181,13 @@ namespace MiraTo.Imaging {
 					GDI32.DeleteObject(hBgBrush);
 
 					//イメージサイズの設定
-					GDI32.SetStretchBltMode(hMemDC, 3);
+					GDI32.SetStretchBltMode(hMemDC, (int)GDI32.StretchMode.COLORONCOLOR);
 
 					if( bAutoZoom ) {
 						this.AutoScroll = false;
 						int srXPos = 0;
 						int srYPos = 0;
-						int srWidth = width;
+						int srWidth = imgWidth;
 						int srHeight = imgHeight;
 						int xDest;
 						int yDest;
@@ -214,13 +211,11 @@ namespace MiraTo.Imaging {
 						else {
 							// 縦長の長方形
 							destWidth = (int)(clientRect.Height * dImgAspect);
-							destHeight = (int)(clientRect.Height);
+							destHeight = clientRect.Height;
 							xDest = (int)((clientRect.Width - destWidth)/2.0);
 							yDest = 0;
 						}
-						int dstWidth = destWidth;
-						int dstHeight = destHeight;
-						imageData.StretchDIBits(hMemDC, xDest, yDest, dstWidth, dstHeight, srXPos, srYPos, srWidth, srHeight);
+						imageData.StretchDIBits(hMemDC, xDest, yDest, destWidth, destHeight, srXPos, srYPos, srWidth, srHeight);
 					}
 					else {
 						this.AutoScroll = true;

@@ -75,9 +75,9 @@ namespace MiraTo.Imaging
 
 		public IntPtr ImageData { get { return imageData; } }
 
-		public int Width { get { return (int)data.Width; }}
+		public int Width { get { return data.Width; }}
 
-		public int Height { get { return (int)data.Height; }}
+		public int Height { get { return data.Height; }}
 
 		public System.Drawing.Size Size { get { return new System.Drawing.Size(Width, Height); }}
 
@@ -123,11 +123,11 @@ namespace MiraTo.Imaging
 			try
 			{
 				pData = Kernel32.GlobalLock(bitmapData);
-				// Usage 0 is DIB_RGB_COLORS; source coordinates are in image pixels and scale to
+				// Source coordinates are in image pixels and scale to
 				// the destination rectangle.
 				GDI32.StretchDIBits(	hDC, destLeft, destTop, destWidth, destHeight, 
 										srcLeft, srcTop, srcWidth, srcHeight, 
-										pData, bitmapInfoHeader, 0, 
+										pData, bitmapInfoHeader, GDI32.DIB_RGB_COLORS, 
 										(uint)GDI32.RasterOperations.SRCCOPY);					
 			}
 			finally

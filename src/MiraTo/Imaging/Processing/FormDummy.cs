@@ -169,7 +169,6 @@ namespace MiraTo.Imaging.Processing
 
 		private void buttonGrainAnalysis_Click(object sender, System.EventArgs e)
 		{
-			ElinkParameter parameter=new ElinkParameter(0,64,4,20,0,128,1);
 			using(FormSegmentation f=new FormSegmentation(srcImage,srcImage,segmentationImage))
 				f.ShowDialog();
 		}

@@ -334,7 +334,7 @@ namespace MiraTo.Imaging.Processing
 								// Entry i becomes (i, i, i, 0), a grey ramp. GMEM_ZEROINIT leaves
 								// the fourth byte zero.
 								int nPaletteNum = (int)(System.Math.Pow( 2, bit ));
-								IntPtr palette = (IntPtr)Kernel32.GlobalAlloc( Kernel32.enumAllocFlags.GMEM_ZEROINIT, (uint)(4*nPaletteNum) );
+								IntPtr palette = Kernel32.GlobalAlloc( Kernel32.enumAllocFlags.GMEM_ZEROINIT, (uint)(4*nPaletteNum) );
 								byte *p = (byte*)palette.ToPointer();
 								for( int i=0; i<nPaletteNum; i++ )
 								{
@@ -394,7 +394,7 @@ namespace MiraTo.Imaging.Processing
 						int bit = 8;
 
 						int nPaletteNum = (int)(System.Math.Pow( 2, bit ));
-						IntPtr palette = (IntPtr)Kernel32.GlobalAlloc( Kernel32.enumAllocFlags.GMEM_ZEROINIT, (uint)(4*nPaletteNum) );
+						IntPtr palette = Kernel32.GlobalAlloc( Kernel32.enumAllocFlags.GMEM_ZEROINIT, (uint)(4*nPaletteNum) );
 						byte *p = (byte*)palette.ToPointer();
 						for( int i=0; i<nPaletteNum; i++ )
 						{

@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace MiraTo.Imaging {
 	public class PreviewPanel : System.Windows.Forms.UserControl {
 		private const int FIT_VIEW_SIZE_INDEX = 0;
-		private const int TWICE_INDEX = 1;
+		private const int ACTUAL_SIZE_INDEX = 1;
 		private System.Windows.Forms.Button buttonMinus;
 		private System.Windows.Forms.ComboBox comboScale;
 		private System.Windows.Forms.Button buttonPlus;
@@ -253,7 +253,7 @@ namespace MiraTo.Imaging {
 				this.imagePanel.AutoZoom = false;
 			}
 			// Index 1 shows at 1.0 and does not read the table.
-			if( this.comboScale.SelectedIndex == TWICE_INDEX ) {
+			if( this.comboScale.SelectedIndex == ACTUAL_SIZE_INDEX ) {
 				this.imagePanel.Zoom = 1.0;
 			}
 			else {
@@ -273,7 +273,7 @@ namespace MiraTo.Imaging {
 			// Plus steps only within the table range and stops at the last item. It does nothing
 			// in fit mode or at index 1.
 			if( index == FIT_VIEW_SIZE_INDEX ||
-				index == TWICE_INDEX ||
+				index == ACTUAL_SIZE_INDEX ||
 				index == this.comboScale.Items.Count-1 ) {
 				return;
 			}
@@ -286,7 +286,7 @@ namespace MiraTo.Imaging {
 		private void buttonMinus_Click(object sender, System.EventArgs e) {
 			int index = this.comboScale.SelectedIndex;
 			if( index == FIT_VIEW_SIZE_INDEX ||
-				index == TWICE_INDEX ||
+				index == ACTUAL_SIZE_INDEX ||
 				index == 2 ) {
 				return;
 			}

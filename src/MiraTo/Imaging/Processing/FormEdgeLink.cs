@@ -349,7 +349,7 @@ namespace MiraTo.Imaging.Processing
 			this.numericEdgeStrength.ThousandsSeparator = ((bool)(resources.GetObject("numericEdgeStrength.ThousandsSeparator")));
 			this.numericEdgeStrength.UpDownAlign = ((System.Windows.Forms.LeftRightAlignment)(resources.GetObject("numericEdgeStrength.UpDownAlign")));
 			this.numericEdgeStrength.Visible = ((bool)(resources.GetObject("numericEdgeStrength.Visible")));
-			this.numericEdgeStrength.ValueChanged += new System.EventHandler(this.numericEdgeStrength_Click);
+			this.numericEdgeStrength.ValueChanged += new System.EventHandler(this.numericEdgeStrength_ValueChanged);
 			// 
 			// labelStrong
 			// 
@@ -778,9 +778,9 @@ namespace MiraTo.Imaging.Processing
                 param.EdgeType    = 1;
             }
             param.BlockSize   = (int)numericBlockSize.Value;
-            param.FrameSize   = 4;
-            param.Inflection  = 20;
-            param.TableLow    = 0;
+            param.FrameSize   = ElinkParameter.DEF_FRAME_SIZE;
+            param.Inflection  = ElinkParameter.DEF_INFLECTION;
+            param.TableLow    = ElinkParameter.DEF_TABLE_LOW;
             // This reverses the inversion in UpdateDialogItem. FrameSize, Inflection and TableLow
             // are fixed here, so stored values for them are replaced with 4, 20 and 0 on OK.
             param.TableHigh   = 255 - trackEdgeStrength.Value;
@@ -851,13 +851,13 @@ namespace MiraTo.Imaging.Processing
 		{
             _elinkParameter = new ElinkParameter();
 
-			_elinkParameter.EdgeType   = _profile.GetValue(ELINK_SECTION, "EdgeType",   1);
-			_elinkParameter.BlockSize  = _profile.GetValue(ELINK_SECTION, "BlockSize",  32);
-			_elinkParameter.FrameSize  = _profile.GetValue(ELINK_SECTION, "FrameSize",  4);
-			_elinkParameter.Inflection = _profile.GetValue(ELINK_SECTION, "Inflection", 20);
-            _elinkParameter.Repeat     = _profile.GetValue(ELINK_SECTION, "Repeat", 1);
-			_elinkParameter.TableHigh  = _profile.GetValue(ELINK_SECTION, "TableHigh",  128);
-			_elinkParameter.TableLow   = _profile.GetValue(ELINK_SECTION, "TableLow",   0);
+			_elinkParameter.EdgeType   = _profile.GetValue(ELINK_SECTION, "EdgeType",   ElinkParameter.DEF_EDGE_TYPE);
+			_elinkParameter.BlockSize  = _profile.GetValue(ELINK_SECTION, "BlockSize",  ElinkParameter.DEF_BLOCK_SIZE);
+			_elinkParameter.FrameSize  = _profile.GetValue(ELINK_SECTION, "FrameSize",  ElinkParameter.DEF_FRAME_SIZE);
+			_elinkParameter.Inflection = _profile.GetValue(ELINK_SECTION, "Inflection", ElinkParameter.DEF_INFLECTION);
+            _elinkParameter.Repeat     = _profile.GetValue(ELINK_SECTION, "Repeat", ElinkParameter.DEF_REPEAT);
+			_elinkParameter.TableHigh  = _profile.GetValue(ELINK_SECTION, "TableHigh",  ElinkParameter.DEF_TABLE_HIGH);
+			_elinkParameter.TableLow   = _profile.GetValue(ELINK_SECTION, "TableLow",   ElinkParameter.DEF_TABLE_LOW);
 
 			FormProfiler profiler = new FormProfiler(_profile, this);
             profiler.LoadParameter(DEF_LEFT, DEF_TOP, DEF_WIDTH, DEF_HEIGHT);
@@ -930,7 +930,7 @@ namespace MiraTo.Imaging.Processing
 		}
 
 
-		private void numericEdgeStrength_Click(object sender, System.EventArgs e)
+		private void numericEdgeStrength_ValueChanged(object sender, System.EventArgs e)
 		{
 			trackEdgeStrength.Value = (int)numericEdgeStrength.Value;
 		}

@@ -36,7 +36,7 @@ namespace MiraTo.Imaging.Processing
 		private System.Windows.Forms.TrackBar	trackSegment;
 		private System.Windows.Forms.CheckBox	checkDisplaySegment;
 		private System.Windows.Forms.Label labelMany;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label labelFew;
 		private System.Windows.Forms.NumericUpDown numericSegment;
 		private System.Windows.Forms.GroupBox groupType;
 		private System.Windows.Forms.RadioButton rdoBorderIsBright;
@@ -142,7 +142,7 @@ namespace MiraTo.Imaging.Processing
 			this.checkDispFilter = new System.Windows.Forms.CheckBox();
 			this.groupSegmentNum = new System.Windows.Forms.GroupBox();
 			this.numericSegment = new System.Windows.Forms.NumericUpDown();
-			this.label1 = new System.Windows.Forms.Label();
+			this.labelFew = new System.Windows.Forms.Label();
 			this.labelMany = new System.Windows.Forms.Label();
 			this.trackSegment = new System.Windows.Forms.TrackBar();
 			this.buttonPreview = new System.Windows.Forms.Button();
@@ -339,7 +339,7 @@ namespace MiraTo.Imaging.Processing
 			this.groupSegmentNum.Anchor = ((System.Windows.Forms.AnchorStyles)(resources.GetObject("groupSegmentNum.Anchor")));
 			this.groupSegmentNum.BackgroundImage = ((System.Drawing.Image)(resources.GetObject("groupSegmentNum.BackgroundImage")));
 			this.groupSegmentNum.Controls.Add(this.numericSegment);
-			this.groupSegmentNum.Controls.Add(this.label1);
+			this.groupSegmentNum.Controls.Add(this.labelFew);
 			this.groupSegmentNum.Controls.Add(this.labelMany);
 			this.groupSegmentNum.Controls.Add(this.trackSegment);
 			this.groupSegmentNum.Dock = ((System.Windows.Forms.DockStyle)(resources.GetObject("groupSegmentNum.Dock")));
@@ -387,27 +387,27 @@ namespace MiraTo.Imaging.Processing
 			this.numericSegment.Visible = ((bool)(resources.GetObject("numericSegment.Visible")));
 			this.numericSegment.Click += new System.EventHandler(this.numericSegment_Click);
 			// 
-			// label1
+			// labelFew
 			// 
-			this.label1.AccessibleDescription = resources.GetString("label1.AccessibleDescription");
-			this.label1.AccessibleName = resources.GetString("label1.AccessibleName");
-			this.label1.Anchor = ((System.Windows.Forms.AnchorStyles)(resources.GetObject("label1.Anchor")));
-			this.label1.AutoSize = ((bool)(resources.GetObject("label1.AutoSize")));
-			this.label1.Dock = ((System.Windows.Forms.DockStyle)(resources.GetObject("label1.Dock")));
-			this.label1.Enabled = ((bool)(resources.GetObject("label1.Enabled")));
-			this.label1.Font = ((System.Drawing.Font)(resources.GetObject("label1.Font")));
-			this.label1.Image = ((System.Drawing.Image)(resources.GetObject("label1.Image")));
-			this.label1.ImageAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("label1.ImageAlign")));
-			this.label1.ImageIndex = ((int)(resources.GetObject("label1.ImageIndex")));
-			this.label1.ImeMode = ((System.Windows.Forms.ImeMode)(resources.GetObject("label1.ImeMode")));
-			this.label1.Location = ((System.Drawing.Point)(resources.GetObject("label1.Location")));
-			this.label1.Name = "label1";
-			this.label1.RightToLeft = ((System.Windows.Forms.RightToLeft)(resources.GetObject("label1.RightToLeft")));
-			this.label1.Size = ((System.Drawing.Size)(resources.GetObject("label1.Size")));
-			this.label1.TabIndex = ((int)(resources.GetObject("label1.TabIndex")));
-			this.label1.Text = resources.GetString("label1.Text");
-			this.label1.TextAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("label1.TextAlign")));
-			this.label1.Visible = ((bool)(resources.GetObject("label1.Visible")));
+			this.labelFew.AccessibleDescription = resources.GetString("labelFew.AccessibleDescription");
+			this.labelFew.AccessibleName = resources.GetString("labelFew.AccessibleName");
+			this.labelFew.Anchor = ((System.Windows.Forms.AnchorStyles)(resources.GetObject("labelFew.Anchor")));
+			this.labelFew.AutoSize = ((bool)(resources.GetObject("labelFew.AutoSize")));
+			this.labelFew.Dock = ((System.Windows.Forms.DockStyle)(resources.GetObject("labelFew.Dock")));
+			this.labelFew.Enabled = ((bool)(resources.GetObject("labelFew.Enabled")));
+			this.labelFew.Font = ((System.Drawing.Font)(resources.GetObject("labelFew.Font")));
+			this.labelFew.Image = ((System.Drawing.Image)(resources.GetObject("labelFew.Image")));
+			this.labelFew.ImageAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("labelFew.ImageAlign")));
+			this.labelFew.ImageIndex = ((int)(resources.GetObject("labelFew.ImageIndex")));
+			this.labelFew.ImeMode = ((System.Windows.Forms.ImeMode)(resources.GetObject("labelFew.ImeMode")));
+			this.labelFew.Location = ((System.Drawing.Point)(resources.GetObject("labelFew.Location")));
+			this.labelFew.Name = "labelFew";
+			this.labelFew.RightToLeft = ((System.Windows.Forms.RightToLeft)(resources.GetObject("labelFew.RightToLeft")));
+			this.labelFew.Size = ((System.Drawing.Size)(resources.GetObject("labelFew.Size")));
+			this.labelFew.TabIndex = ((int)(resources.GetObject("labelFew.TabIndex")));
+			this.labelFew.Text = resources.GetString("labelFew.Text");
+			this.labelFew.TextAlign = ((System.Drawing.ContentAlignment)(resources.GetObject("labelFew.TextAlign")));
+			this.labelFew.Visible = ((bool)(resources.GetObject("labelFew.Visible")));
 			// 
 			// labelMany
 			// 
@@ -608,7 +608,7 @@ namespace MiraTo.Imaging.Processing
 		{
 			// The numeric box and track bar both stop at 254, so a stored low level above 254 or
 			// below their minimum throws here.
-			numericSegment.Value		= (decimal)param.WaterLevelLow;
+			numericSegment.Value		= param.WaterLevelLow;
 			trackSegment.Value			= param.WaterLevelLow;
 
 			if(param.BorderIsBright == 1)
@@ -719,9 +719,9 @@ namespace MiraTo.Imaging.Processing
 		{
 			_watershedParam = new WatershedParameter();
 			// Missing keys fall back to bright borders and a water level range of 0 to 255.
-			_watershedParam.BorderIsBright	= _profile.GetValue(SEC_NAME, KEY_BORDER_IS_BRIGHT,		1);
-			_watershedParam.WaterLevelLow	= _profile.GetValue(SEC_NAME, KEY_WATER_LEVEL_LOW,		0);
-			_watershedParam.WaterLevelHigh	= _profile.GetValue(SEC_NAME, KEY_WATER_LEVEL_HIGH,		255);
+			_watershedParam.BorderIsBright	= _profile.GetValue(SEC_NAME, KEY_BORDER_IS_BRIGHT,		WatershedParameter.DEF_BORDER_IS_BRIGHT);
+			_watershedParam.WaterLevelLow	= _profile.GetValue(SEC_NAME, KEY_WATER_LEVEL_LOW,		WatershedParameter.DEF_WATER_LEVEL_LOW);
+			_watershedParam.WaterLevelHigh	= _profile.GetValue(SEC_NAME, KEY_WATER_LEVEL_HIGH,		WatershedParameter.DEF_WATER_LEVEL_HIGH);
 
 			FormProfiler fp = new FormProfiler (_profile, this);
 			// Window placement falls back to 100,100 and 1000 by 700 when the settings file holds
@@ -812,7 +812,7 @@ namespace MiraTo.Imaging.Processing
 		{
 			// Only the numeric box is mirrored here; processing waits for the mouse to be released
 			// so dragging does not rerun the watershed on every step.
-			numericSegment.Value = (decimal)trackSegment.Value;
+			numericSegment.Value = trackSegment.Value;
 		}
 
 		private void numericSegment_Click(object sender, System.EventArgs e)

@@ -14,7 +14,7 @@ dotnet build tests/EdgeLink.Tests/EdgeLink.Tests.csproj -c Release -nologo -v q
 dotnet build tests/MiraTo.Tests/MiraTo.Tests.csproj -c Release -nologo -v q
 dotnet build examples/HostExample/HostExample.csproj -c Release -nologo -v q
 
-for d in src/EdgeLink/bin/Release/net48 src/MiraTo/bin/Release/net48 002_EdgeLink/src/bin/Release/net48 \
+for d in src/EdgeLink/bin/Release/net48 src/MiraTo/bin/Release/net48 src/EdgeLink.Setup/bin/Release/net48 \
          examples/HostExample/bin/Release/net48 tests/EdgeLink.Tests/bin/Release/net48 tests/MiraTo.Tests/bin/Release/net48; do
     cp "$out"/*.so "$d"/
 done

@@ -325,8 +325,8 @@ namespace EdgeLink {
       using (SolidBrush b = new SolidBrush(Color.FromArgb(alpha, Theme.Card2))) Gfx.FillRound(g, b, r, 10f);
       using (Pen p = new Pen(Color.FromArgb(alpha, Theme.Border))) Gfx.DrawRound(g, p, r, 10f);
       Color fg = Color.FromArgb(alpha, Theme.Text);
-      Gfx.Text(g, "\uE738", Theme.Icons(10f), fg, new RectangleF(0, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
-      Gfx.Text(g, "\uE710", Theme.Icons(10f), fg, new RectangleF(w - 38, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
+      Gfx.Text(g, Theme.GMinus, Theme.Icons(10f), fg, new RectangleF(0, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
+      Gfx.Text(g, Theme.GPlus, Theme.Icons(10f), fg, new RectangleF(w - 38, 0, 38, h), StringAlignment.Center, StringAlignment.Center);
       Gfx.Text(g, value + Suffix, Theme.Font(10f, true), fg, new RectangleF(38, 0, w - 76, h),
         StringAlignment.Center, StringAlignment.Center);
     }

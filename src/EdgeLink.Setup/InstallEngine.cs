@@ -85,13 +85,13 @@ namespace EdgeLink {
             if (o.Machine && !o.SkipSystem) {
                 progress("Setting up administrator mode…");
                 // Old tasks are deleted first so a reinstall starts from the new definitions.
-                Elevation.DeleteTask(@"EdgeLink\Open");
-                Elevation.DeleteTask(@"EdgeLink\Autostart");
+                Elevation.DeleteTask(Elevation.TaskOpen);
+                Elevation.DeleteTask(Elevation.TaskAuto);
                 // A task failure aborts with an exception; the files and registry values already
                 // written stay in place.
-                if (!Elevation.CreateTask(@"EdgeLink\Open", Elevation.TaskXml(ExePath(o), "", false, true)))
+                if (!Elevation.CreateTask(Elevation.TaskOpen, Elevation.TaskXml(ExePath(o), "", false, true)))
                     throw new InvalidOperationException("Could not create the EdgeLink startup task (administrator mode).");
-                if (!Elevation.CreateTask(@"EdgeLink\Autostart", Elevation.TaskXml(ExePath(o), "--tray", true, o.StartWithWindows)))
+                if (!Elevation.CreateTask(Elevation.TaskAuto, Elevation.TaskXml(ExePath(o), "--tray", true, o.StartWithWindows)))
                     throw new InvalidOperationException("Could not create the EdgeLink logon task (administrator mode).");
 
                 progress("Allowing EdgeLink through the firewall (private networks)…");
@@ -129,8 +129,8 @@ namespace EdgeLink {
             // skip this step.
             if (o.Machine && !o.SkipSystem) {
                 progress("Removing startup tasks and firewall rules…");
-                Elevation.DeleteTask(@"EdgeLink\Open");
-                Elevation.DeleteTask(@"EdgeLink\Autostart");
+                Elevation.DeleteTask(Elevation.TaskOpen);
+                Elevation.DeleteTask(Elevation.TaskAuto);
                 Elevation.DeleteTask(Product); // also a task named after the product, outside the folder
                 string ignore;
                 Elevation.Run("netsh.exe", "advfirewall firewall delete rule name=\"EdgeLink\"", out ignore);

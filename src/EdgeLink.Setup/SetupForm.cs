@@ -101,7 +101,7 @@ namespace EdgeLink {
             using (SolidBrush b = new SolidBrush(Color.FromArgb(40, Good ? Theme.Accent2 : Theme.Red))) g.FillEllipse(b, 0, 0, LW, LH);
             if (Good) { using (LinearGradientBrush b = new LinearGradientBrush(r, Theme.Accent, Theme.Accent2, 45f)) g.FillEllipse(b, r.X + 6, r.Y + 6, r.Width - 12, r.Height - 12); }
             else { using (SolidBrush b = new SolidBrush(Theme.Red)) g.FillEllipse(b, r.X + 6, r.Y + 6, r.Width - 12, r.Height - 12); }
-            Gfx.Text(g, Good ? "\uE73E" : "\uE711", Theme.Icons(20), Color.White, r, StringAlignment.Center, StringAlignment.Center);
+            Gfx.Text(g, Good ? Theme.GCheck : "\uE711", Theme.Icons(20), Color.White, r, StringAlignment.Center, StringAlignment.Center);
         }
     }
 
@@ -176,10 +176,10 @@ namespace EdgeLink {
                 ? "Share one mouse and keyboard between your PCs."
                 : "EdgeLink is already installed in " + dir + ". Installing again updates it and keeps your settings.");
             chUser = new Choice();
-            chUser.Glyph = "\uE77B"; chUser.Title = "Just me"; chUser.Desc = "For your account only - no administrator rights needed";
+            chUser.Glyph = Theme.GAccount; chUser.Title = "Just me"; chUser.Desc = "For your account only - no administrator rights needed";
             chUser.SetBounds(32, 112, 496, 64);
             chAll = new Choice();
-            chAll.Glyph = "\uEA18"; chAll.Title = "All users (admin mode)"; chAll.Desc = "Also controls admin windows; asks for administrator rights";
+            chAll.Glyph = Theme.GShield; chAll.Title = "All users (admin mode)"; chAll.Desc = "Also controls admin windows; asks for administrator rights";
             chAll.SetBounds(32, 184, 496, 64);
             chUser.Selected = existing != 1; chAll.Selected = existing == 1;
             chUser.Click += delegate { chUser.Selected = true; chAll.Selected = false; chUser.Invalidate(); chAll.Invalidate(); };

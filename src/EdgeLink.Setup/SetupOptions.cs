@@ -16,7 +16,7 @@ namespace EdgeLink {
         /// The same relative paths are used under either hive; Hive decides between HKLM and HKCU.
         /// </summary>
         public string UninstallKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\EdgeLink";
-        public string AppKeyPath = @"SOFTWARE\EdgeLink";
+        public string AppKeyPath = Elevation.RegKey;
         public string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
         public RegistryKey Hive;
         public bool StartWithWindows;
